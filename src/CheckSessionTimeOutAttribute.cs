@@ -1,0 +1,53 @@
+using System;
+using System.Web;
+using System.Web.Mvc;
+
+using IXVEVO.Displays.CommandEngine.DTO.Login;
+using IXVEVO.Hinch.Server.Web.WebHub;
+
+using Microsoft.AspNet.SignalR;
+
+namespace IXVEVO.Hinch.Server.Web
+{
+    [AttributeUsage(AttributeTargets.All, Inherited = true, AllowMultiple = false)]
+    public class CheckSessionTimeOutAttribute : ActionFilterAttribute
+    {
+        public override void OnActionExecuting(ActionExecutingContext filterContext)
+        {
+            var ctx = HttpContext.Current;
+            if (ctx.Session != null)
+            {
+                if (ctx.Session["user"] == null || ctx.Session.IsNewSession)
+                {
+                    if (filterContext.HttpContext.Request.IsAjaxRequest())
+                    {
+                        filterContext.HttpContext.Response.ClearContent();
+
+                        //AJAX Response - through a flag   
+                        filterContext.HttpContext.Items["AjaxPermissionDenied"] = true;
+                    }
+                    else
+                    {
+                        //NON-AJAX Response - use the RedirectResult function to redirect to a new page
+                        filterContext.Result = new RedirectResult("~/Login");
+                    }
+                }
+
+                if (ctx.Session["user"] != null)
+                {
+                    var isUserAdmin = ctx.Session["user"] as LoginStatusDto;
+
+                    if (isUserAdmin != null)
+                    {
+                        var hub = GlobalHost.ConnectionManager.GetHubContext<SignalRHub>();
+                        var adminUserName = isUserAdmin.User.UserName;
+
+                        hub.Clients.User(adminUserName).updateSession(adminUserName);
+                    }
+                }
+            }
+
+            base.OnActionExecuting(filterContext);
+        }
+    }
+}
