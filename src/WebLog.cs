@@ -7,7 +7,7 @@ using System.Diagnostics.Tracing;
 
 namespace IXVEVO.Hinch.Server.Web
 {
-    public class WebLog : ILogger
+    public class WebLog : IXVEVO.Displays.Log.ILogger
     {
         private NLog.ILogger logger;
 

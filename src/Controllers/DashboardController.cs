@@ -16,6 +16,7 @@ using IXVEVO.Displays.Log;
 using IXVEVO.Hinch.Server.Web.Common;
 using IXVEVO.Hinch.Server.Web.Filters;
 using IXVEVO.Hinch.Server.Web.Models;
+using IXVEVO.Hinch.Server.Web.Utils;
 using IXVEVO.Hinch.Server.Web.ViewModels;
 using IXVEVO.Hinch.Server.Web.WebHub;
 using LumenWorks.Framework.IO.Csv;

@@ -333,7 +333,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 {
                     List<OnBoardMonitorDto> onBoardMonitorDtOs = new List<OnBoardMonitorDto>();
                     var serverModel = System.Web.HttpRuntime.Cache["serverModel"] as List<MonitorDto>;
-                    List<MonitorDto> findallNotConnected = serverModel?.FindAll(x => !(x.DisplayStatus == IXVEVO.Displays.Enum.DisplayStatus.ON));
+                    List<MonitorDto> findallNotConnected = serverModel?.FindAll(x => !(x.DisplayStatus == IXVEVO.Displays.Enum.DisplayStatus.On));
                     Logger.WriteLog(EventLevel.Verbose, "DisplayStatusController::ListPartial - Disconnected Monitors added to model");
                     if (findallNotConnected != null)
                         foreach (MonitorDto monitorDto in findallNotConnected)
@@ -814,7 +814,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                     // Only ON maps to "ON". STANDBY, SUSPEND and every other state become "Not
                     // Connected", the same strings the status dropdown and filters compare
                     // against.
-                    if (serverModel.DisplayStatus == IXVEVO.Displays.Enum.DisplayStatus.ON)
+                    if (serverModel.DisplayStatus == IXVEVO.Displays.Enum.DisplayStatus.On)
                     {
                         warehouseModel.DisplayStatus = "ON";
                     }
