@@ -1,5 +1,16 @@
 #!/usr/bin/env bash
-# Builds everything and runs the tests under Mono.
+# Builds everything, starts the console with its stand-in server (start.sh), runs the tests under
+# Mono against it, and stops it again.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet test tests/Web.Tests
+dotnet build tests/Web.Tests -nologo -v q
+rm -f run/server.log
+./start.sh > run.log 2>&1 &
+started=$!
+trap 'kill -TERM $started 2>/dev/null; wait $started 2>/dev/null || true' EXIT
+for _ in $(seq 1 180); do
+    grep -q "^Connected" run/server.log 2>/dev/null && break
+    kill -0 $started 2>/dev/null || { cat run.log; exit 1; }
+    sleep 1
+done
+dotnet test tests/Web.Tests --no-build

@@ -149,8 +149,8 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
-                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 autoReset.Reset();
+                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
                                     logger.WriteLog(EventLevel.Verbose, "ServerHandler::GetAllMonitors AutoReset set ");
@@ -440,8 +440,8 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
-                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 autoReset.Reset();
+                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetAllProfiles AutoReset set ");
@@ -508,8 +508,8 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
-                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 autoReset.Reset();
+                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetADGroup AutoReset set ");
@@ -577,8 +577,8 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
-                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 autoReset.Reset();
+                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetAllCounts AutoReset set ");
@@ -645,8 +645,8 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
-                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 autoReset.Reset();
+                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetMonitorFeatureValue - AutoReset set ");
@@ -715,8 +715,8 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
-                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 autoReset.Reset();
+                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetFeatureValueByEnum - AutoReset set ");
@@ -784,8 +784,8 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
-                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 autoReset.Reset();
+                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetProfileFeatureValue AutoReset set ");
@@ -855,8 +855,8 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
-                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 autoReset.Reset();
+                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetUserPreferences - AutoReset set ");
@@ -927,8 +927,8 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
-                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 autoReset.Reset();
+                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetLogin AutoReset set ");
@@ -1771,8 +1771,8 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
-                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 autoReset.Reset();
+                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetAllTags - AutoReset set ");
@@ -2069,8 +2069,8 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
-                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 autoReset.Reset();
+                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetAssignedTags - AutoReset set ");
@@ -2141,8 +2141,8 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
-                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 autoReset.Reset();
+                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetFirmwareStatus - AutoReset set ");
@@ -2426,8 +2426,8 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
-                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 autoReset.Reset();
+                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetAllUsers AutoReset set ");
@@ -2497,8 +2497,8 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
-                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 autoReset.Reset();
+                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetAllUsers AutoReset set ");
@@ -2705,8 +2705,8 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
-                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 autoReset.Reset();
+                                Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetSchedule - AutoReset set ");

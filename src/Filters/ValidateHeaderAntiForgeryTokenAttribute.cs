@@ -29,8 +29,9 @@ namespace IXVEVO.Hinch.Server.Web.Filters
             var cookie = context.Request.Cookies[AntiForgeryConfig.CookieName];
             // A missing cookie passes null, and validation then fails. Validate throws on any
             // missing or mismatched token, which stops the request.
+            // Mono's FastCGI host hands on header names with their underscores turned into dashes.
             AntiForgery.Validate((cookie != null) ? cookie.Value : null,
-                context.Request.Headers["__RequestVerificationToken"]);
+                context.Request.Headers["__RequestVerificationToken"] ?? context.Request.Headers["--RequestVerificationToken"]);
         }
         #endregion  
     }

@@ -40,6 +40,29 @@ namespace IXVEVO.Displays.CommandEngine.Communication
             webSocket.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Binary, true, CancellationToken.None)
                 .GetAwaiter().GetResult();
         }
+
+        /// <summary>Reads one whole message; null when the other side closes the connection.</summary>
+        public static byte[] Receive(WebSocket webSocket)
+        {
+            var buffer = new byte[65536];
+            using (var message = new MemoryStream())
+            {
+                WebSocketReceiveResult result;
+                do
+                {
+                    result = webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None).GetAwaiter().GetResult();
+                    if (result.MessageType == WebSocketMessageType.Close)
+                    {
+                        return null;
+                    }
+
+                    message.Write(buffer, 0, result.Count);
+                }
+                while (!result.EndOfMessage);
+
+                return message.ToArray();
+            }
+        }
     }
 }
 

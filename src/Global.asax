@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="IXVEVO.Hinch.Server.Web.MvcApplication" Language="C#" %>
