@@ -2,6 +2,7 @@ using System.Diagnostics.Tracing;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
+using Microsoft.Owin;
 
 namespace IXVEVO.Hinch.Server.Web
 {
@@ -10,6 +11,7 @@ namespace IXVEVO.Hinch.Server.Web
         protected void Application_Start()
         {
             UnityConfig.LoggerInstance.WriteLog(EventLevel.Informational, "MvcApplication::Application_Start");
+            new Startup().Configuration(new AppBuilder());
             RouteTable.Routes.IgnoreRoute("{resource}.axd/{*pathInfo}");
             RouteTable.Routes.MapMvcAttributeRoutes();
             RouteTable.Routes.MapRoute(

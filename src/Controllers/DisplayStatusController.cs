@@ -57,7 +57,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 Logger.WriteLog(EventLevel.Verbose, "DisplayStatusController::DisplayStatus - start");
                 // An empty cached list counts as a miss, so an empty fetch is retried on the next
                 // request.
-                if (System.Web.HttpRuntime.Cache["serverModel"] == null || !(System.Web.HttpRuntime.Cache["serverModel"] as List<MonitorDto>).Any())
+                if (System.Web.HttpRuntime.Cache["serverModel"] == null || !((System.Web.HttpRuntime.Cache["serverModel"] as List<MonitorDto>)?.Any() ?? false))
                 {
                     Logger.WriteLog(EventLevel.Verbose, "DisplayStatusController::DisplayStatus - GetAllMonitors - Start");
                     serverMonitorModels = ServerHandler.GetAllMonitors();
@@ -1199,7 +1199,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 Logger.WriteLog(EventLevel.Verbose, "DisplayStatusController::SetSession - Start");
                 // An empty cached list is treated the same as a missing one. All three cache
                 // entries are then rebuilt together so that they describe the same fetch.
-                if (System.Web.HttpRuntime.Cache["serverModel"] == null || !(System.Web.HttpRuntime.Cache["serverModel"] as List<MonitorDto>).Any())
+                if (System.Web.HttpRuntime.Cache["serverModel"] == null || !((System.Web.HttpRuntime.Cache["serverModel"] as List<MonitorDto>)?.Any() ?? false))
                 {
                     serverMonitorModels = ServerHandler.GetAllMonitors();
                     webMonitorModels = CastModel(serverMonitorModels);

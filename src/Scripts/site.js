@@ -14,7 +14,21 @@ $(document).ajaxError(function (event, xhr) {
     }
 });
 
+// The session's countdown starts again whenever the server says that this user's session was used.
+site.countdown = function () {
+    var minutes = $('body').data('session-timeout');
+    clearTimeout(site.timer);
+    site.timer = setTimeout(function () { window.location.href = site.root() + 'Login'; }, minutes * 60000);
+    $('#sessionCountdown').text('Session ends at ' + new Date(Date.now() + minutes * 60000).toLocaleTimeString());
+};
+
 $(function () {
+    if ($.connection) {
+        $.connection.signalRHub.client.updateSession = site.countdown;
+        $.connection.hub.start();
+        site.countdown();
+    }
+
     var message = function (text) { $('#loginMessage').text(text); };
     var dashboard = $('#loginButton').data('dashboard');
 
