@@ -74,6 +74,46 @@ $(function () {
     });
 });
 
+// The Settings panel, opened from the navigation of every page.
+$(function () {
+    var root = site.root(), panel = $('#settingsPanel');
+    var say = function (text) { $('#settingsMessage').text(text); };
+    var saveUser = function (data) {
+        return site.post(root + 'Dashboard/SaveOrUpdateUser', data).done(function (answer) {
+            say(answer.Item1 ? 'Saved.' : site.saveUserMessage(answer));
+        });
+    };
+    var done = function (answer) { say(answer.Item1 ? 'Saved.' : 'Not saved.'); };
+
+    $('#settingsLink').on('click', function (event) {
+        event.preventDefault();
+        $.get($(this).data('url'), function (html) { panel.html(html); });
+    });
+    panel.on('click', '#closeSettings', function () {
+        panel.empty();
+    }).on('click', '#changeOwnPassword', function () {
+        saveUser({ userName: $('.settings').data('user-name'), password: $('#currentPassword').val(), type: 1, newPassword: $('#ownNewPassword').val() });
+    }).on('click', '.resetButton', function () {
+        var row = $(this).closest('tr');
+        saveUser({ userName: row.data('user-name'), type: 2, newPassword: row.find('.resetPassword').val() });
+    }).on('click', '#createUser', function () {
+        saveUser({ userName: $('#newUserName').val(), type: 0, newPassword: $('#newUserPassword').val() }).done(function (answer) {
+            if (answer.Item1) { $('#settingsLink').click(); }
+        });
+    }).on('click', '.deleteUser', function () {
+        site.post(root + 'Dashboard/DeleteUser', { userName: $(this).closest('tr').data('user-name') }).done(function (answer) {
+            done(answer);
+            if (answer.Item1) { $('#settingsLink').click(); }
+        });
+    }).on('click', '#applyExport', function () {
+        site.post(root + 'Dashboard/ApplyExportSettings', {
+            userName: $('.settings').data('user-name'), checkedFields: $('.exportField:checked').map(function () { return this.value; }).get()
+        }).done(done);
+    }).on('click', '#applyCharts', function () {
+        site.post(root + 'Dashboard/UpdateChartSettings', { checkedFields: $('.chartField:checked').map(function () { return this.value; }).get() }).done(done);
+    });
+});
+
 // The answer of SaveOrUpdateUser: saved, password complex enough, old password right, new one differs.
 site.saveUserMessage = function (answer) {
     if (answer.Item2 === false) {
@@ -85,5 +125,5 @@ site.saveUserMessage = function (answer) {
     if (answer.Item4 === false) {
         return 'The new password must differ from the current one.';
     }
-    return 'The user was not saved.';
+    return 'The user was not saved: the name exists already, or the change is not allowed.';
 };

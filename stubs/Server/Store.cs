@@ -24,9 +24,12 @@ namespace DisplayServer
         public Dictionary<string, TheftDeterrent> TheftPins { get; } = new Dictionary<string, TheftDeterrent>();
         public Dictionary<string, DateTime> FirmwareTransfers { get; } = new Dictionary<string, DateTime>();
 
+        private string hostName;
+
         public static Store Load(string path, string hostName)
         {
             var store = JsonConvert.DeserializeObject<Store>(File.ReadAllText(path));
+            store.hostName = hostName;
             foreach (var monitor in store.Monitors)
             {
                 foreach (var subFeature in monitor.SubFeatures)
@@ -173,7 +176,8 @@ namespace DisplayServer
                             Manufacture = onBoard.Manufacture,
                             Model = new ModelDto { ModelName = onBoard.ModelName },
                             DisplayStatus = DisplayStatus.Unknown,
-                            HostPc = new HostPcDto { MachineName = "", HostIp = "", ServerName = Monitors.First().HostPc.ServerName },
+                            HostPc = new HostPcDto { MachineName = "", HostIp = "", ServerName = hostName },
+                            LastActiveUserName = "",
                         });
                     }
 
