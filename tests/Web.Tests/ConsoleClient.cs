@@ -72,6 +72,58 @@ namespace IXVEVO.Hinch.Server.Web.Tests
             return Json(Post(path, form));
         }
 
+        /// <summary>The display list's rows: each monitor's cells by column, as DisplayMonitorPartial shows them.</summary>
+        public List<Dictionary<string, string>> Monitors(params string[] filters)
+        {
+            var query = string.Join("&", Enumerable.Range(0, filters.Length / 2).Select(i => filters[2 * i] + "=" + Uri.EscapeDataString(filters[2 * i + 1])));
+            var columns = new[] { "SerialNumber", "Status", "Manufacturer", "Model", "HostName", "HostIp", "UserName", "BackLightAge", "Year", "Tags" };
+            return Regex.Matches(Page("DisplayStatus/DisplayMonitorPartial?" + query), "<tr class=\"monitor\" data-monitor-id=\"(\\d+)\"[\\s\\S]*?</tr>").Cast<Match>()
+                .Select(row =>
+                {
+                    var cells = Regex.Matches(row.Value, "<td>([^<]*)</td>").Cast<Match>().Select(x => WebUtility.HtmlDecode(x.Groups[1].Value)).ToList();
+                    var monitor = columns.Select((name, i) => new { name, value = cells[i] }).ToDictionary(x => x.name, x => x.value);
+                    monitor["MonitorId"] = row.Groups[1].Value;
+                    return monitor;
+                }).ToList();
+        }
+
+        public HttpResponseMessage Upload(string path, string fileName, string content)
+        {
+            var form = new MultipartFormDataContent { { new StringContent(content), "file", fileName } };
+            return Send(new HttpRequestMessage(HttpMethod.Post, path) { Content = form });
+        }
+
+        /// <summary>Waits until the stand-in server's output (test.sh: STAND_IN_LOG) has a line that contains the text.</summary>
+        public static bool StandInPrinted(string text)
+        {
+            for (var i = 0; i < 50; i++)
+            {
+                using (var log = new System.IO.FileStream(Environment.GetEnvironmentVariable("STAND_IN_LOG"), System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
+                {
+                    if (new System.IO.StreamReader(log).ReadToEnd().Contains(text))
+                    {
+                        return true;
+                    }
+                }
+
+                System.Threading.Thread.Sleep(100);
+            }
+
+            return false;
+        }
+
+        /// <summary>Opens a SignalR connection and returns its id.</summary>
+        public string ConnectHub()
+        {
+            return (string)Json(Post("signalr/connect"))["id"];
+        }
+
+        public System.Threading.Tasks.Task<string> PollHub(string connectionId)
+        {
+            return client.PostAsync("signalr/poll", new FormUrlEncodedContent(new Dictionary<string, string> { { "connectionId", connectionId } }))
+                .ContinueWith(x => x.Result.Content.ReadAsStringAsync().Result);
+        }
+
         public static Dictionary<string, object> Json(HttpResponseMessage response)
         {
             Xunit.Assert.Equal(HttpStatusCode.OK, response.StatusCode);

@@ -40,6 +40,8 @@ namespace IXVEVO.Hinch.Server.Web.Tests
             using (var console = new ConsoleClient())
             {
                 Assert.Equal(true, console.SignIn("operator", "Change@123")["validPasswordChange"]);
+                var wrongOld = console.PostJson("Dashboard/SaveOrUpdateUser", "userName", "operator", "password", "Wrong@123", "type", "1", "newPassword", "Changed@456");
+                Assert.Equal(false, wrongOld["Item3"]);
                 var weak = console.PostJson("Dashboard/SaveOrUpdateUser", "userName", "operator", "password", "Change@123", "type", "1", "newPassword", "weakpass");
                 Assert.Equal(false, weak["Item2"]);
                 var same = console.PostJson("Dashboard/SaveOrUpdateUser", "userName", "operator", "password", "Change@123", "type", "1", "newPassword", "Change@123");
