@@ -150,6 +150,13 @@ $(function () {
     }).on('click', '#applyProfile', function () {
         var profile = $('#profile :selected');
         control.post('DisplayStatus/ApplyProfile', { profileId: profile.val(), profileUniqueName: profile.data('unique-name') });
+    }).on('click', '#reloadTags', function () {
+        var assigned = $('.removeTag').map(function () { return $(this).data('tag-unique-name'); }).get();
+        $.getJSON(site.root() + 'DisplayStatus/GetCommandStatus', { serialNumber: control.target.serialNumber }, function (answer) {
+            $('#tag').empty().append(answer.data.filter(function (tag) { return assigned.indexOf(tag.TagUniqueName) < 0; }).map(function (tag) {
+                return $('<option>').val(tag.TagId).attr('data-tag-unique-name', tag.TagUniqueName).text(tag.TagName);
+            }));
+        });
     }).on('click', '#applyTag', function () {
         var tag = $('#tag :selected');
         control.post('Dashboard/ApplyTag', { tagId: tag.val(), tagUniqueName: tag.data('tag-unique-name'), tagName: tag.text() }).done(function () { control.reopen(); });

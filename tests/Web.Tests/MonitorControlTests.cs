@@ -99,6 +99,7 @@ namespace IXVEVO.Hinch.Server.Web.Tests
         {
             using (var console = ConsoleClient.SignedIn("admin", "Admin@123"))
             {
+                Assert.Contains("\"TagName\":\"Finance\"", console.Page("DisplayStatus/GetCommandStatus?serialNumber=LN004"));
                 Assert.Equal(true, console.PostJson("Dashboard/ApplyTag", Target(console, "LN004", "tagId", "2", "tagUniqueName", "financeTag2", "tagName", "Finance"))["Item1"]);
                 var control = Target(console, "LN004");
                 Assert.Contains("<span class=\"tag\">Finance", console.Page("DisplayStatus/MonitorControl?monitorId=" + control[1] + "&serialNumber=LN004"));
