@@ -70,7 +70,7 @@ namespace IXVEVO.Displays.Crypto
 {
     public class CipherHandler
     {
-        public static byte[] NewSalt()
+        internal static byte[] NewSalt()
         {
             var salt = new byte[8];
             using (var random = RandomNumberGenerator.Create())
