@@ -12,6 +12,7 @@ namespace IXVEVO.Hinch.Server.Web.Tests
         {
             using (var console = ConsoleClient.SignedIn("admin", "Admin@123"))
             {
+                console.Page("DisplayStatus");
                 var all = console.Monitors();
                 var filters = new[]
                 {
