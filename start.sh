@@ -9,7 +9,6 @@ HTTP_PORT=${HTTP_PORT:-8090}
 FASTCGI_PORT=${FASTCGI_PORT:-8092}
 run=$PWD/run
 mkdir -p "$run/nginx"
-rm -f "$run/server.log"
 
 [ -d src/node_modules/jquery ] || (cd src && npm install --no-audit --no-fund)
 dotnet build src/IXVEVO.Hinch.Server.Web.csproj -nologo -v q

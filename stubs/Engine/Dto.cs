@@ -162,7 +162,6 @@ namespace IXVEVO.Displays.CommandEngine.DTO
     [Serializable]
     public class TransferStatusDto
     {
-        public string SerialNumber { get; set; }
         public string AckStatus { get; set; }
         public string StatusMessage { get; set; }
     }

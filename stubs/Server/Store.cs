@@ -136,7 +136,7 @@ namespace DisplayServer
                     if (FirmwareTransfers.TryGetValue(serialNumber, out var started))
                     {
                         var done = DateTime.Now - started > TimeSpan.FromSeconds(3);
-                        result.TransferStatusDtOs.Add(new TransferStatusDto { SerialNumber = serialNumber, AckStatus = done ? "Completed" : "Executing", StatusMessage = done ? "Firmware updated" : "Transferring" });
+                        result.TransferStatusDtOs.Add(new TransferStatusDto { AckStatus = done ? "Completed" : "Executing", StatusMessage = done ? "Firmware updated" : "Transferring" });
                     }
 
                     break;
