@@ -751,7 +751,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                     #endregion Manufacturers
 
                     #region YearOfManufacturers
-                    if (monitor.YoM != null && Convert.ToInt32(monitor.YoM) < DateTime.Now.AddYears(-9).Year)
+                    if (monitor.YoM == null || Convert.ToInt32(monitor.YoM) < DateTime.Now.AddYears(-9).Year)
                     {
                         dashBoardStatusDto.YearOfManufacture.Others++;
                     }
@@ -841,7 +841,8 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                             FeatureEnum = monitorFeature.Feature.FeatureEnum,
                             FeatureName = monitorFeature.Feature.FeatureName,
                             FeatureValue = "",
-                            IsSubFeature = false
+                            IsSubFeature = false,
+                            FeatureType = monitorFeature.Feature.FeatureType
                         };
                         
                         foreach (var subFeature in monitorDto.SubFeatures)

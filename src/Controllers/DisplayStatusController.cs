@@ -1280,18 +1280,18 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                     {
                         if (!fields.Any(x => x.ToLower().Equals(dataTable.Columns[i].ToString().ToLower())))
                         {
-                            // Together with the exact-case pass below, only columns whose name
-                            // matches a configured field exactly, including case, are exported.
+                            // Removing while indexing forward skips the next column; the pass
+                            // below removes those.
                             dataTable.Columns.Remove(dataTable.Columns[i]);
                         }
                     }
-                    // The second pass compares case-sensitively and removes everything not listed
-                    // exactly, collecting first so the collection is not changed while it is being
+                    // The second pass also compares names case-insensitively and removes everything
+                    // not listed, collecting first so the collection is not changed while it is being
                     // enumerated.
                     List<DataColumn> columns = new List<DataColumn>();
                     foreach (DataColumn column in dataTable.Columns)
                     {
-                        if (!fields.Any(x => x.Equals(column.ToString())))
+                        if (!fields.Any(x => x.Equals(column.ToString(), StringComparison.OrdinalIgnoreCase)))
                         {
                             columns.Add(column);
                         }
@@ -1401,6 +1401,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
         public JsonResult DeleteMonitors(List<string> onBoardedSerialNumbers, List<string> disconnectedSerialNumbers)
         {
             bool result = false;
+            List<string> deletedSerialNumbers = new List<string>();
             try
             {
                 Logger.WriteLog(EventLevel.Verbose, "DisplayStatusController::DeleteMonitors - Start");
@@ -1409,20 +1410,23 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 {
                     // Serials are joined with commas, for example ["A","B"] becomes "A,B".
                     string serialNumbersOnboarded = onBoardedSerialNumbers.Aggregate((x, y) => x + "," + y);
-                    serverHandler.DeleteOnBoardMonitors(serialNumbersOnboarded);
+                    if (serverHandler.DeleteOnBoardMonitors(serialNumbersOnboarded))
+                        deletedSerialNumbers.AddRange(onBoardedSerialNumbers);
                 }
                 if (disconnectedSerialNumbers != null && disconnectedSerialNumbers.Count > 0)
                 {
                     string serialNumbersDisconnected = disconnectedSerialNumbers.Aggregate((x, y) => x + "," + y);
                     Logger.WriteLog(EventLevel.Verbose, "DisplayStatusController::DeleteMonitors - Sending command to server");
                     result = serverHandler.DeleteNotConnectedMonitors(serialNumbersDisconnected);
+                    if (result)
+                        deletedSerialNumbers.AddRange(disconnectedSerialNumbers);
                 }
-                // result reflects only the not-connected deletion, and only those serials are
-                // removed from the cached server list.
-                if (result)
+                // result reflects only the not-connected deletion; the serials of each deletion
+                // that the server confirmed are removed from the cached server list.
+                if (deletedSerialNumbers.Any())
                 {
                     var serverModel = System.Web.HttpRuntime.Cache["serverModel"] as List<MonitorDto>;
-                    foreach (var serialNumber in disconnectedSerialNumbers)
+                    foreach (var serialNumber in deletedSerialNumbers)
                         serverModel?.RemoveAll(x => x.SerialNumber == serialNumber);
                     System.Web.HttpRuntime.Cache["serverModel"] = serverModel;
                 }

@@ -1,5 +1,5 @@
-// The display list: its filters and search, pages, export, removal of monitors that are not
-// connected, and the control panels of one monitor or of the checked ones.
+// The display list: its filters and search, pages, export, and the control panels of one monitor
+// or of the checked ones.
 var display = {
     page: 1,
     filters: function () {
@@ -16,9 +16,6 @@ var display = {
     load: function () {
         $.ajax({ url: $('#monitorList').data('url'), data: display.filters(), traditional: true }).done(function (html) { $('#monitorList').html(html); });
     },
-    loadNotConnected: function () {
-        $.get($('#notConnectedList').data('url'), { searchFilter: $('#listSearch').val() }, function (html) { $('#notConnectedList').html(html); });
-    },
     checked: function () {
         return $('.monitorBox:checked').closest('tr').map(function () { return $(this).data(); }).get();
     },
@@ -28,7 +25,6 @@ var display = {
 $(function () {
     var root = site.root();
     display.load();
-    display.loadNotConnected();
 
     $('#filters').on('change', '.statusBox, #dropdownFilterValue, #adGroupId', function () { display.page = 1; display.load(); });
     $('#searchFilter').on('input', function () { display.page = 1; display.load(); });
@@ -48,7 +44,6 @@ $(function () {
     }).on('change', '#selectAll', function () {
         $('.monitorBox').prop('checked', this.checked);
     });
-    $('#listSearch').on('input', display.loadNotConnected);
 
     $('#exportButton').on('click', function () {
         var rows = display.checked();
@@ -64,14 +59,6 @@ $(function () {
                 display.message('The export failed.');
             }
         });
-    });
-
-    $('#deleteMonitorsButton').on('click', function () {
-        var boxes = $('.notConnectedBox:checked'), onBoarded = [], disconnected = [];
-        boxes.each(function () { ($(this).data('status') === 'Unknown' ? onBoarded : disconnected).push($(this).data('serial-number')); });
-        if (!boxes.length) { return; }
-        site.post(root + 'DisplayStatus/DeleteMonitors', { onBoardedSerialNumbers: onBoarded, disconnectedSerialNumbers: disconnected })
-            .done(function () { window.location.reload(); });
     });
 });
 
@@ -97,7 +84,7 @@ var control = {
             .done(function (answer) {
                 var ok = answer.result !== undefined ? answer.result : answer.Item1;
                 $('#controlMessage').text(ok ? 'Done.' : 'Not done.');
-            });
+            }).fail(function () { $('#controlMessage').text('Not done.'); });
     }
 };
 
@@ -124,7 +111,7 @@ $(function () {
             var input = $(this).find('.featureValue');
             data['featureValues[' + i + '].Id'] = $(this).data('id');
             data['featureValues[' + i + '].FeatureType'] = $(this).data('feature-type');
-            data['featureValues[' + i + '].Value'] = input.data('changed') ? input.val() : 'false';
+            data['featureValues[' + i + '].Value'] = input.data('changed') && input.val() !== '' ? input.val() : 'false';
         });
         control.post('DisplayStatus/SetScreenAdjust', data);
     }).on('click', '.readFeature', function () {

@@ -1,4 +1,5 @@
-// The Maintenance page: tags, profiles, and onboarding monitors from a CSV file.
+// The Maintenance page: tags, profiles, onboarding monitors from a CSV file, and removing monitors
+// that are not connected.
 $(function () {
     var root = site.root(), message = function (answer, what) {
         $('#maintenanceMessage').text(what + (answer.Item1 ? ': done.' : ': not done.'));
@@ -79,6 +80,17 @@ $(function () {
         if (!file) { return; }
         form.append('file', file);
         $.ajax({ url: root + 'Dashboard/Upload', type: 'POST', data: form, processData: false, contentType: false, headers: { '__RequestVerificationToken': site.token() } })
-            .done(function (answer) { message(answer, 'Upload ' + file.name); });
+            .done(function (answer) { if (answer.Item1) { window.location.reload(); } else { message(answer, 'Upload ' + file.name); } });
+    });
+
+    $('#listSearch').on('input', function () {
+        $.get($('#notConnectedList').data('url'), { searchFilter: this.value }, function (html) { $('#notConnectedList').html(html); });
+    });
+    $('#deleteMonitorsButton').on('click', function () {
+        var boxes = $('.notConnectedBox:checked'), onBoarded = [], disconnected = [];
+        boxes.each(function () { ($(this).data('status') === 'Unknown' ? onBoarded : disconnected).push($(this).data('serial-number')); });
+        if (!boxes.length) { return; }
+        site.post(root + 'DisplayStatus/DeleteMonitors', { onBoardedSerialNumbers: onBoarded, disconnectedSerialNumbers: disconnected })
+            .done(function () { window.location.reload(); });
     });
 });

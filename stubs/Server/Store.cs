@@ -24,6 +24,8 @@ namespace DisplayServer
         public Dictionary<string, TheftDeterrent> TheftPins { get; } = new Dictionary<string, TheftDeterrent>();
         public Dictionary<string, DateTime> FirmwareTransfers { get; } = new Dictionary<string, DateTime>();
 
+        private static readonly DisplayStatus[] PowerModes = { DisplayStatus.On, DisplayStatus.STANDBY, DisplayStatus.SUSPEND, DisplayStatus.Disconnected, DisplayStatus.Disconnected };
+
         private string hostName;
 
         public static Store Load(string path, string hostName)
@@ -82,8 +84,10 @@ namespace DisplayServer
 
             if (changed.Any())
             {
+                // The update goes before the acknowledgement, so the console's list holds the change
+                // by the time its request is answered.
                 var update = new DataResult { RequestType = DataRequestType.UpdateMonitors, Monitors = changed.Distinct().ToList() };
-                replies.Add(Reply(CommandType.DataResult, new PacketParserEngine { DataResult = update }));
+                replies.Insert(0, Reply(CommandType.DataResult, new PacketParserEngine { DataResult = update }));
             }
 
             return replies;
@@ -116,7 +120,7 @@ namespace DisplayServer
                     break;
                 case DataRequestType.FeatureValues:
                 case DataRequestType.FeatureValueByEnum:
-                    result.FeatureValues = FeatureValues.Where(x => (int)x.Type == Convert.ToInt32(criteria["Type"]) && x.TypeId == Convert.ToInt64(criteria["TypeId"])
+                    result.FeatureValues = FeatureValues.Where(x => x.IsValid && (int)x.Type == Convert.ToInt32(criteria["Type"]) && x.TypeId == Convert.ToInt64(criteria["TypeId"])
                         && (!criteria.ContainsKey("FeatureEnum") || x.Feature.FeatureEnum == Convert.ToInt32(criteria["FeatureEnum"]))).ToList();
                     break;
                 case DataRequestType.ProfilesDto:
@@ -169,7 +173,7 @@ namespace DisplayServer
                 case DataRequestType.SaveOnBoardMonitors:
                     foreach (var onBoard in saved.OnBoardMonitorDtOs.Where(x => Monitors.All(y => y.SerialNumber != x.SerialNumber)))
                     {
-                        Monitors.Add(new MonitorDto
+                        var monitor = new MonitorDto
                         {
                             MonitorId = Monitors.Select(x => x.MonitorId).DefaultIfEmpty().Max() + 1,
                             SerialNumber = onBoard.SerialNumber,
@@ -178,7 +182,9 @@ namespace DisplayServer
                             DisplayStatus = DisplayStatus.Unknown,
                             HostPc = new HostPcDto { MachineName = "", HostIp = "", ServerName = hostName },
                             LastActiveUserName = "",
-                        });
+                        };
+                        Monitors.Add(monitor);
+                        changed.Add(monitor);
                     }
 
                     return Ack(AckType.OnBoardMonitorDTO, true);
@@ -283,6 +289,9 @@ namespace DisplayServer
                 foreach (var monitor in Addressed(command.VcpCommandPacket.MonitorSerialNumbers))
                 {
                     command.VcpCommandPacket.VcpCommands.ForEach(x => SetValue(monitor, x.VcpCode, x.Value));
+                    // VCP code D6 is the power mode, 1 to 5, which a monitor takes on as its status.
+                    command.VcpCommandPacket.VcpCommands.Where(x => x.VcpCode == 0xD6 && x.Value >= 1 && x.Value <= 5).ToList()
+                        .ForEach(x => monitor.DisplayStatus = PowerModes[x.Value - 1]);
                     changed.Add(monitor);
                 }
             }

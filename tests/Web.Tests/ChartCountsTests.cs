@@ -39,6 +39,9 @@ namespace IXVEVO.Hinch.Server.Web.Tests
             Assert.Equal(new[] { 1, 1, 1, 1, 1 }, new[] { counts.BackLightHours.OneMonthCount, counts.BackLightHours.ThreeMonthCount, counts.BackLightHours.SixMonthCount, counts.BackLightHours.UpToOneYearCount, counts.BackLightHours.AboveOneYearCount });
             Assert.Equal(new[] { 2, 1, 1, 1 }, new[] { counts.Manufacture.HpMonitorCount, counts.Manufacture.DellMonitorCount, counts.Manufacture.LenovoMonitorCount, counts.Manufacture.OtherMonitorCount });
             Assert.Equal(new[] { 1, 1, 1, 0, 1, 1 }, new[] { counts.YearOfManufacture.TwoYearCount, counts.YearOfManufacture.FourYearCount, counts.YearOfManufacture.SixYearCount, counts.YearOfManufacture.EightYearCount, counts.YearOfManufacture.TenYearCount, counts.YearOfManufacture.Others });
+
+            // An onboarded monitor has no year of manufacture: the list gives it year 0, which its drill-down lists under Others.
+            Assert.Equal(1, new DashboardController().GetChartCounts(new List<MonitorDto> { new MonitorDto() }).YearOfManufacture.Others);
         }
     }
 }

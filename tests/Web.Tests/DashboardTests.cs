@@ -81,6 +81,43 @@ namespace IXVEVO.Hinch.Server.Web.Tests
             }
         }
 
+        /// <summary>Sends a power mode (VCP D6) from one page and returns the On count that the other page's poll receives.</summary>
+        private static int ReceivedOnCount(ConsoleClient watcher, string connection, ConsoleClient sender, string[] target, string powerMode)
+        {
+            var poll = watcher.PollHub(connection);
+            sender.PostJson("DisplayStatus/SendVCPCommands", target.Concat(new[] { "vcpId", "D6", "vcpValue", powerMode }).ToArray());
+            var messages = "";
+            for (var i = 0; i < 5 && !messages.Contains("receiveCount"); i++)
+            {
+                Assert.True(poll.Wait(5000));
+                messages += poll.Result;
+                poll = watcher.PollHub(connection);
+            }
+
+            return int.Parse(Regex.Match(messages, "\"receiveCount\".*?\"OnCount\":(\\d+)").Groups[1].Value);
+        }
+
+        [Fact]
+        public void PoweringAMonitorOffAndOnChangesTheCountsAnotherPageReceives()
+        {
+            using (var watcher = ConsoleClient.SignedIn("admin", "Admin@123"))
+            using (var sender = ConsoleClient.SignedIn("viewer", "Viewer@123"))
+            {
+                var on = Count(watcher.Page("Dashboard"), "DisplayStatus.OnCount");
+                var connection = watcher.ConnectHub();
+                var target = new[] { "monitorId", sender.Monitors().Single(x => x["SerialNumber"] == "CN002")["MonitorId"], "serialNumber", "CN002", "monitorCount", "1" };
+                try
+                {
+                    Assert.Equal(on - 1, ReceivedOnCount(watcher, connection, sender, target, "5"));
+                    Assert.Equal("Not Connected", sender.Monitors().Single(x => x["SerialNumber"] == "CN002")["Status"]);
+                }
+                finally
+                {
+                    Assert.Equal(on, ReceivedOnCount(watcher, connection, sender, target, "1"));
+                }
+            }
+        }
+
         [Fact]
         public void UpdateSessionReachesOnlyTheActingUsersWaitingPoll()
         {

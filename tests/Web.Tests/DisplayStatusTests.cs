@@ -41,7 +41,7 @@ namespace IXVEVO.Hinch.Server.Web.Tests
             {
                 var monitors = console.Monitors().Take(2).ToList();
                 var selection = monitors.SelectMany(x => new[] { "monitorIdList", x["MonitorId"], "serialList", x["SerialNumber"] }).ToArray();
-                Assert.Equal(true, console.PostJson("Dashboard/ApplyExportSettings", "userName", "admin", "checkedFields", "SerialNumber", "checkedFields", "HostIp")["Item1"]);
+                Assert.Equal(true, console.PostJson("Dashboard/ApplyExportSettings", "userName", "admin", "checkedFields", "SerialNumber", "checkedFields", "HostIP")["Item1"]);
 
                 Assert.Equal(true, console.PostJson("DisplayStatus/ExportToExcel", selection)["result"]);
                 var csv = console.Page("DisplayStatus/DownloadFile").Trim().Split('\n').Select(x => x.Trim()).ToList();

@@ -54,6 +54,7 @@ namespace IXVEVO.Hinch.Server.Web.Tests
                 var editor = console.Page(load);
                 Assert.Contains("value=\"35\"", editor);
                 Assert.Contains("<option value=\"826\" selected=\"selected\">5</option>", editor);
+                Assert.Contains("class=\"profileUse\" /> Contrast", editor);
 
                 var update = values.Select(x => x == "35" ? "45" : x).Concat(new[] { "profileName", name, "profileId", profile["ProfileId"].ToString(), "profileUniqueName", (string)profile["ProfileUniqueName"] }).ToArray();
                 Assert.Equal(true, console.PostJson("Dashboard/UpdateProfile", update)["Item1"]);
@@ -74,16 +75,16 @@ namespace IXVEVO.Hinch.Server.Web.Tests
                 Assert.Equal(false, ConsoleClient.Json(console.Upload("Dashboard/Upload", "monitors.txt", csv))["Item1"]);
                 Assert.Equal(true, ConsoleClient.Json(console.Upload("Dashboard/Upload", "monitors.csv", csv))["Item1"]);
 
-                console.Get("Dashboard/Refresh");
                 var listed = console.Monitors().Where(x => serials.Contains(x["SerialNumber"])).ToList();
                 Assert.Equal(new[] { "U2720Q", "P27h" }, listed.Select(x => x["Model"]));
                 Assert.All(listed, x => Assert.Equal("Not Connected", x["Status"]));
-                Assert.Contains(serials[0], console.Page("Dashboard/Maintenance"));
+                Assert.Contains("data-serial-number=\"" + serials[0] + "\" data-status=\"Unknown\"", console.Page("Dashboard/Maintenance"));
+                var search = console.Page("DisplayStatus/ListPartial?searchFilter=" + serials[1].ToLower());
+                Assert.Equal(new[] { serials[1] }, serials.Where(search.Contains));
 
                 Assert.Equal(true, console.PostJson("DisplayStatus/DeleteMonitors", "onBoardedSerialNumbers", serials[0], "disconnectedSerialNumbers", serials[1])["result"]);
+                Assert.Empty(serials.Where(console.Page("Dashboard/Maintenance").Contains));
                 console.Page("DisplayStatus");
-                Assert.DoesNotContain(console.Monitors(), x => x["SerialNumber"] == serials[1]);
-                console.Get("Dashboard/Refresh");
                 Assert.Empty(console.Monitors().Where(x => serials.Contains(x["SerialNumber"])));
             }
         }

@@ -131,7 +131,8 @@ namespace IXVEVO.Hinch.Server.Web.Tests
             using (var console = ConsoleClient.SignedIn("admin", "Admin@123"))
             {
                 var checkedMonitors = console.Monitors().Where(x => x["SerialNumber"] == "CN001" || x["SerialNumber"] == "IX006").ToList();
-                console.Page("DisplayStatus/BatchControl?" + string.Join("&", checkedMonitors.Select(x => "monitorIDs=" + x["MonitorId"] + "&serialNumbers=" + x["SerialNumber"])));
+                var panel = console.Page("DisplayStatus/BatchControl?" + string.Join("&", checkedMonitors.Select(x => "monitorIDs=" + x["MonitorId"] + "&serialNumbers=" + x["SerialNumber"])));
+                Assert.Contains(": 2 monitor(s) selected", panel);
                 var batch = Brightness("55").Concat(new[] { "monitorId", "0", "serialNumber", "", "monitorCount", "2" }).ToArray();
                 Assert.Equal(true, console.PostJson("DisplayStatus/SetScreenAdjust", batch)["result"]);
                 Assert.Equal(55, Value(console, "CN001", 16));
@@ -160,6 +161,8 @@ namespace IXVEVO.Hinch.Server.Web.Tests
 
                 Assert.Contains("\"method\":\"receiveCount\"", messages);
                 Assert.Contains("\"method\":\"receiveData\",\"args\":[[{\"SerialNumber\":\"CN001\"", messages);
+                var control = console.Page("DisplayStatus/MonitorControl?monitorId=" + Target(console, "CN001")[1] + "&serialNumber=CN001");
+                Assert.Contains("data-id=\"98\" data-feature-type=\"NonContinuous\"", control);
             }
         }
     }
