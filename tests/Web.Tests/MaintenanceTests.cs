@@ -75,7 +75,14 @@ namespace IXVEVO.Hinch.Server.Web.Tests
                 Assert.Equal(false, ConsoleClient.Json(console.Upload("Dashboard/Upload", "monitors.txt", csv))["Item1"]);
                 Assert.Equal(true, ConsoleClient.Json(console.Upload("Dashboard/Upload", "monitors.csv", csv))["Item1"]);
 
-                var listed = console.Monitors().Where(x => serials.Contains(x["SerialNumber"])).ToList();
+                // The console takes the stand-in's update on a thread of its own, as an open page would receive it.
+                var listed = new List<Dictionary<string, string>>();
+                for (var i = 0; i < 50 && listed.Count < 2; i++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                    listed = console.Monitors().Where(x => serials.Contains(x["SerialNumber"])).ToList();
+                }
+
                 Assert.Equal(new[] { "U2720Q", "P27h" }, listed.Select(x => x["Model"]));
                 Assert.All(listed, x => Assert.Equal("Not Connected", x["Status"]));
                 Assert.Contains("data-serial-number=\"" + serials[0] + "\" data-status=\"Unknown\"", console.Page("Dashboard/Maintenance"));
