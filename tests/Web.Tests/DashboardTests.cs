@@ -87,10 +87,16 @@ namespace IXVEVO.Hinch.Server.Web.Tests
             var poll = watcher.PollHub(connection);
             sender.PostJson("DisplayStatus/SendVCPCommands", target.Concat(new[] { "vcpId", "D6", "vcpValue", powerMode }).ToArray());
             var messages = "";
-            for (var i = 0; i < 5 && !messages.Contains("receiveCount"); i++)
+            for (var i = 0; i < 5; i++)
             {
                 Assert.True(poll.Wait(5000));
                 messages += poll.Result;
+                if (messages.Contains("receiveCount"))
+                {
+                    break;
+                }
+
+                // One poll waits at a time, as on a page.
                 poll = watcher.PollHub(connection);
             }
 
