@@ -289,9 +289,6 @@ namespace DisplayServer
                 foreach (var monitor in Addressed(command.VcpCommandPacket.MonitorSerialNumbers))
                 {
                     command.VcpCommandPacket.VcpCommands.ForEach(x => SetValue(monitor, x.VcpCode, x.Value));
-                    // VCP code D6 is the power mode, 1 to 5, which a monitor takes on as its status.
-                    command.VcpCommandPacket.VcpCommands.Where(x => x.VcpCode == 0xD6 && x.Value >= 1 && x.Value <= 5).ToList()
-                        .ForEach(x => monitor.DisplayStatus = PowerModes[x.Value - 1]);
                     changed.Add(monitor);
                 }
             }
@@ -349,6 +346,12 @@ namespace DisplayServer
             }
 
             current.Value = value;
+            // VCP code D6 is the power mode, 1 to 5, which a monitor takes on as its status.
+            if (featureEnum == 0xD6 && value >= 1 && value <= 5)
+            {
+                monitor.DisplayStatus = PowerModes[value - 1];
+            }
+
             Console.WriteLine("  " + monitor.SerialNumber + ": feature " + featureEnum + " = " + value);
         }
 
