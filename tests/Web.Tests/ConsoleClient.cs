@@ -124,6 +124,25 @@ namespace IXVEVO.Hinch.Server.Web.Tests
                 .ContinueWith(x => x.Result.Content.ReadAsStringAsync().Result);
         }
 
+        /// <summary>Waits for the started poll and polls on, one poll at a time as a page does, until the messages name the method.</summary>
+        public string ReceiveUntil(string connectionId, System.Threading.Tasks.Task<string> poll, string method)
+        {
+            var messages = "";
+            for (var i = 0; i < 5; i++)
+            {
+                Xunit.Assert.True(poll.Wait(5000));
+                messages += poll.Result;
+                if (messages.Contains("\"method\":\"" + method + "\""))
+                {
+                    break;
+                }
+
+                poll = PollHub(connectionId);
+            }
+
+            return messages;
+        }
+
         public static Dictionary<string, object> Json(HttpResponseMessage response)
         {
             Xunit.Assert.Equal(HttpStatusCode.OK, response.StatusCode);

@@ -86,20 +86,7 @@ namespace IXVEVO.Hinch.Server.Web.Tests
         {
             var poll = watcher.PollHub(connection);
             sender.PostJson("DisplayStatus/SendVCPCommands", target.Concat(new[] { "vcpId", "D6", "vcpValue", powerMode }).ToArray());
-            var messages = "";
-            for (var i = 0; i < 5; i++)
-            {
-                Assert.True(poll.Wait(5000));
-                messages += poll.Result;
-                if (messages.Contains("receiveCount"))
-                {
-                    break;
-                }
-
-                // One poll waits at a time, as on a page.
-                poll = watcher.PollHub(connection);
-            }
-
+            var messages = watcher.ReceiveUntil(connection, poll, "receiveCount");
             return int.Parse(Regex.Match(messages, "\"receiveCount\".*?\"OnCount\":(\\d+)").Groups[1].Value);
         }
 

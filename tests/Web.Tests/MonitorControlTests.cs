@@ -151,14 +151,7 @@ namespace IXVEVO.Hinch.Server.Web.Tests
                 var poll = console.PollHub(connection);
                 console.PostJson("DisplayStatus/SetScreenAdjust", Target(console, "CN001", Brightness("61")));
 
-                var messages = "";
-                for (var i = 0; i < 5 && !messages.Contains("receiveData"); i++)
-                {
-                    Assert.True(poll.Wait(5000));
-                    messages += poll.Result;
-                    poll = console.PollHub(connection);
-                }
-
+                var messages = console.ReceiveUntil(connection, poll, "receiveData");
                 Assert.Contains("\"method\":\"receiveCount\"", messages);
                 Assert.Contains("\"method\":\"receiveData\",\"args\":[[{\"SerialNumber\":\"CN001\"", messages);
                 var control = console.Page("DisplayStatus/MonitorControl?monitorId=" + Target(console, "CN001")[1] + "&serialNumber=CN001");
