@@ -32,6 +32,7 @@ namespace IXVEVO.Hinch.Server.Web
 
         private static bool isGetAllCalled = false;
         private static object threadObject = new object();
+        private static object serverMapLock = new object();
 
         public static Dictionary<string, WebSocket> GetServerMap()
         {
@@ -81,6 +82,7 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
+                                monitorPartialAutoReset.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (monitorPartialAutoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
@@ -100,7 +102,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -140,7 +142,6 @@ namespace IXVEVO.Hinch.Server.Web
 
                 foreach (var server in GetServerMap())
                 {
-                    isGetAllCalled = true;
                     WebSocket webSocket;
                     GetServerMap().TryGetValue(server.Key, out webSocket);
                     try
@@ -151,7 +152,7 @@ namespace IXVEVO.Hinch.Server.Web
                             {
                                 autoReset.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
-                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
+                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])) && dataResult.RequestType == packet.DataRequest.RequestType)
                                 {
                                     logger.WriteLog(EventLevel.Verbose, "ServerHandler::GetAllMonitors AutoReset set ");
                                     logger.WriteLog(EventLevel.Informational, "ServerHandler::GetAllMonitors Received Monitor count:" + dataResult.Monitors.Count);
@@ -170,7 +171,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -220,6 +221,7 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
+                                autoResetack.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoResetack.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
@@ -241,7 +243,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -292,6 +294,7 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
+                                autoResetack.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoResetack.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
@@ -316,7 +319,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -367,6 +370,7 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
+                                autoResetack.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoResetack.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
@@ -391,7 +395,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -442,7 +446,7 @@ namespace IXVEVO.Hinch.Server.Web
                             {
                                 autoReset.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
-                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
+                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])) && dataResult.RequestType == packet.DataRequest.RequestType)
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetAllProfiles AutoReset set ");
                                     logger.WriteLog(EventLevel.Informational, "ServerHandler::GetAllProfiles Received profiles count:" + dataResult.ProfileDtOs.Count);
@@ -459,7 +463,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -510,7 +514,7 @@ namespace IXVEVO.Hinch.Server.Web
                             {
                                 autoReset.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
-                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
+                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])) && dataResult.RequestType == packet.DataRequest.RequestType)
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetADGroup AutoReset set ");
                                     users.AddRange(dataResult.UsersAdGroup);
@@ -528,7 +532,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -579,7 +583,7 @@ namespace IXVEVO.Hinch.Server.Web
                             {
                                 autoReset.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
-                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
+                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])) && dataResult.RequestType == packet.DataRequest.RequestType)
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetAllCounts AutoReset set ");
                                     dashboardStatus.Add(dataResult.DashBoardStatus);
@@ -595,7 +599,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -647,7 +651,7 @@ namespace IXVEVO.Hinch.Server.Web
                             {
                                 autoReset.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
-                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
+                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])) && dataResult.RequestType == packet.DataRequest.RequestType)
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetMonitorFeatureValue - AutoReset set ");
                                     featuresValues.AddRange(dataResult.FeatureValues);
@@ -664,7 +668,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -717,7 +721,7 @@ namespace IXVEVO.Hinch.Server.Web
                             {
                                 autoReset.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
-                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
+                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])) && dataResult.RequestType == packet.DataRequest.RequestType)
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetFeatureValueByEnum - AutoReset set ");
                                     featuresValues.AddRange(dataResult.FeatureValues);
@@ -734,7 +738,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -786,7 +790,7 @@ namespace IXVEVO.Hinch.Server.Web
                             {
                                 autoReset.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
-                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
+                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])) && dataResult.RequestType == packet.DataRequest.RequestType)
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetProfileFeatureValue AutoReset set ");
                                     featuresValues.AddRange(dataResult.FeatureValues);
@@ -803,7 +807,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -857,7 +861,7 @@ namespace IXVEVO.Hinch.Server.Web
                             {
                                 autoReset.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
-                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
+                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])) && dataResult.RequestType == packet.DataRequest.RequestType)
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetUserPreferences - AutoReset set ");
                                     userPreferencesDtOs.AddRange(dataResult.UserPreferencesDtOs);
@@ -874,7 +878,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -929,7 +933,7 @@ namespace IXVEVO.Hinch.Server.Web
                             {
                                 autoReset.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
-                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
+                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])) && dataResult.RequestType == packet.DataRequest.RequestType)
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetLogin AutoReset set ");
                                     loginStatusDto.Add(dataResult.LoginStatus);
@@ -945,7 +949,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -963,21 +967,37 @@ namespace IXVEVO.Hinch.Server.Web
         public void ServerMapUpdate(PacketParserEngine packet, WebSocket webSocket)
         {
             logger.WriteLog(EventLevel.Verbose, "ServerHandler::ServerMapUpdate - start");
-            lock (serverMap)
+            lock (serverMapLock)
             {
-                if (!GetServerMap().ContainsKey(packet.InitializePacket.HostName))
+                // The map is changed in a copy that then takes its place, so that a request going
+                // through the servers of the old map is not disturbed.
+                var map = new Dictionary<string, WebSocket>(serverMap);
+                if (!map.ContainsKey(packet.InitializePacket.HostName))
                 {
-                    GetServerMap().Add(packet.InitializePacket.HostName, webSocket);
+                    map.Add(packet.InitializePacket.HostName, webSocket);
                     logger.WriteLog(EventLevel.Informational, "ServerHandler::ServerMapUpdate - New server connection server map dictionary updated");
                 }
                 else
                 {
-                    GetServerMap()[packet.InitializePacket.HostName] = webSocket;
+                    map[packet.InitializePacket.HostName] = webSocket;
                     logger.WriteLog(EventLevel.Informational, "ServerHandler::ServerMapUpdate - Connection exist web-socket object updated");
                 }
+
+                SetServerMap(map);
             }
 
             logger.WriteLog(EventLevel.Verbose, "ServerHandler::ServerMapUpdate - end");
+        }
+
+        /// <summary>
+        /// Drops the server whose connection is disposed or has ended, in a new map as ServerMapUpdate does.
+        /// </summary>
+        public static void RemoveServer(WebSocket webSocket)
+        {
+            lock (serverMapLock)
+            {
+                SetServerMap(serverMap.Where(x => x.Value != webSocket).ToDictionary(x => x.Key, x => x.Value));
+            }
         }
 
         public void SendCommands(List<MonitorDto> monitorList, List<Command> commands)
@@ -1032,6 +1052,7 @@ namespace IXVEVO.Hinch.Server.Web
                     catch (Exception ex)
                     {
                         logger.LogException(ex);
+                        throw;
                     }
 
                     List<byte> fullPacketData = new List<byte>();
@@ -1055,7 +1076,7 @@ namespace IXVEVO.Hinch.Server.Web
                 }
                 catch (ObjectDisposedException ex)
                 {
-                    GetServerMap().Remove(server.Key);
+                    RemoveServer(webSocket);
                     logger.WriteLog(EventLevel.Error, ex.ToString());
                 }
             }
@@ -1113,6 +1134,7 @@ namespace IXVEVO.Hinch.Server.Web
                     catch (Exception ex)
                     {
                         logger.LogException(ex);
+                        throw;
                     }
 
                     List<byte> fullPacketData = new List<byte>();
@@ -1136,7 +1158,7 @@ namespace IXVEVO.Hinch.Server.Web
                 }
                 catch (ObjectDisposedException ex)
                 {
-                    GetServerMap().Remove(server.Key);
+                    RemoveServer(webSocket);
                     logger.WriteLog(EventLevel.Error, ex.ToString());
                 }
             }
@@ -1189,6 +1211,7 @@ namespace IXVEVO.Hinch.Server.Web
                     catch (Exception ex)
                     {
                         logger.LogException(ex);
+                        throw;
                     }
 
                     List<byte> fullPacketData = new List<byte>();
@@ -1212,7 +1235,7 @@ namespace IXVEVO.Hinch.Server.Web
                 }
                 catch (ObjectDisposedException ex)
                 {
-                    GetServerMap().Remove(server.Key);
+                    RemoveServer(webSocket);
                     logger.WriteLog(EventLevel.Error, ex.ToString());
                 }
             }
@@ -1266,6 +1289,7 @@ namespace IXVEVO.Hinch.Server.Web
                     catch (Exception ex)
                     {
                         logger.LogException(ex);
+                        throw;
                     }
 
                     List<byte> fullPacketData = new List<byte>();
@@ -1289,7 +1313,7 @@ namespace IXVEVO.Hinch.Server.Web
                 }
                 catch (ObjectDisposedException ex)
                 {
-                    GetServerMap().Remove(server.Key);
+                    RemoveServer(webSocket);
                     logger.WriteLog(EventLevel.Error, ex.ToString());
                 }
             }
@@ -1344,6 +1368,7 @@ namespace IXVEVO.Hinch.Server.Web
                     catch (Exception ex)
                     {
                         logger.LogException(ex);
+                        throw;
                     }
 
                     List<byte> fullPacketData = new List<byte>();
@@ -1367,7 +1392,7 @@ namespace IXVEVO.Hinch.Server.Web
                 }
                 catch (ObjectDisposedException ex)
                 {
-                    GetServerMap().Remove(server.Key);
+                    RemoveServer(webSocket);
                     logger.WriteLog(EventLevel.Error, ex.ToString());
                 }
             }
@@ -1410,6 +1435,7 @@ namespace IXVEVO.Hinch.Server.Web
                     catch (Exception ex)
                     {
                         logger.LogException(ex);
+                        throw;
                     }
 
                     List<byte> fullPacketData = new List<byte>();
@@ -1433,7 +1459,7 @@ namespace IXVEVO.Hinch.Server.Web
                 }
                 catch (ObjectDisposedException ex)
                 {
-                    GetServerMap().Remove(server.Key);
+                    RemoveServer(webSocket);
                     logger.WriteLog(EventLevel.Error, ex.ToString());
                 }
             }
@@ -1477,6 +1503,7 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
+                                autoResetack.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoResetack.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
@@ -1502,7 +1529,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -1552,6 +1579,7 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
+                                autoResetack.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoResetack.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
@@ -1577,7 +1605,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -1628,6 +1656,7 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
+                                autoResetack.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoResetack.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
@@ -1653,7 +1682,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -1702,6 +1731,7 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
+                                autoResetack.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoResetack.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
@@ -1722,7 +1752,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -1773,7 +1803,7 @@ namespace IXVEVO.Hinch.Server.Web
                             {
                                 autoReset.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
-                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
+                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])) && dataResult.RequestType == packet.DataRequest.RequestType)
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetAllTags - AutoReset set ");
                                     logger.WriteLog(EventLevel.Informational, "ServerHandler::GetAllTags - Tags Received:" + dataResult.TagDtOs.Count);
@@ -1791,7 +1821,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -1842,6 +1872,7 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
+                                autoResetack.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoResetack.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
@@ -1867,7 +1898,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -1918,6 +1949,7 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
+                                autoResetack.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoResetack.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
@@ -1943,7 +1975,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -1993,6 +2025,7 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
+                                autoResetack.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoResetack.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
@@ -2017,7 +2050,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -2071,7 +2104,7 @@ namespace IXVEVO.Hinch.Server.Web
                             {
                                 autoReset.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
-                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
+                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])) && dataResult.RequestType == packet.DataRequest.RequestType)
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetAssignedTags - AutoReset set ");
                                     logger.WriteLog(EventLevel.Informational, "ServerHandler::v - Tags Received:" + dataResult.TagDtOs.Count);
@@ -2088,7 +2121,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -2143,7 +2176,7 @@ namespace IXVEVO.Hinch.Server.Web
                             {
                                 autoReset.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
-                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
+                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])) && dataResult.RequestType == packet.DataRequest.RequestType)
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetFirmwareStatus - AutoReset set ");
                                     logger.WriteLog(EventLevel.Informational, "ServerHandler::GetFirmwareStatus Received:" + dataResult.TransferStatusDtOs.Count);
@@ -2160,7 +2193,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -2209,6 +2242,7 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
+                                autoResetack.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoResetack.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
@@ -2229,7 +2263,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -2239,7 +2273,7 @@ namespace IXVEVO.Hinch.Server.Web
                 logger.LogException(ex);
             }
 
-            return true;
+            return false;
         }
 
         public bool DeleteSchedule(string scheduleUniqueName)
@@ -2279,6 +2313,7 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
+                                autoResetack.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoResetack.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
@@ -2303,7 +2338,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -2352,6 +2387,7 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
+                                autoResetack.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoResetack.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
@@ -2377,7 +2413,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -2428,7 +2464,7 @@ namespace IXVEVO.Hinch.Server.Web
                             {
                                 autoReset.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
-                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
+                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])) && dataResult.RequestType == packet.DataRequest.RequestType)
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetAllUsers AutoReset set ");
                                     users.AddRange(dataResult.Users);
@@ -2446,7 +2482,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -2499,7 +2535,7 @@ namespace IXVEVO.Hinch.Server.Web
                             {
                                 autoReset.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
-                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
+                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])) && dataResult.RequestType == packet.DataRequest.RequestType)
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetAllUsers AutoReset set ");
                                     users.AddRange(dataResult.Users);
@@ -2516,7 +2552,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -2566,6 +2602,7 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
+                                autoResetack.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoResetack.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
@@ -2590,7 +2627,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -2638,6 +2675,7 @@ namespace IXVEVO.Hinch.Server.Web
                     catch (Exception ex)
                     {
                         logger.LogException(ex);
+                        throw;
                     }
 
                     List<byte> fullPacketData = new List<byte>();
@@ -2661,7 +2699,7 @@ namespace IXVEVO.Hinch.Server.Web
                 }
                 catch (ObjectDisposedException ex)
                 {
-                    GetServerMap().Remove(server.Key);
+                    RemoveServer(webSocket);
                     logger.WriteLog(EventLevel.Error, ex.ToString());
                 }
             }
@@ -2707,7 +2745,7 @@ namespace IXVEVO.Hinch.Server.Web
                             {
                                 autoReset.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
-                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
+                                if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])) && dataResult.RequestType == packet.DataRequest.RequestType)
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetSchedule - AutoReset set ");
                                     schedulers.AddRange(dataResult.SchedulerDtOs);
@@ -2725,7 +2763,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }
@@ -2774,6 +2812,7 @@ namespace IXVEVO.Hinch.Server.Web
                         {
                             lock (SendLock)
                             {
+                                autoResetack.Reset();
                                 Hpdm.Send(fullPacketData.ToArray(), webSocket);
                                 if (autoResetack.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])))
                                 {
@@ -2799,7 +2838,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
                     catch (ObjectDisposedException ex)
                     {
-                        GetServerMap().Remove(server.Key);
+                        RemoveServer(webSocket);
                         logger.WriteLog(EventLevel.Error, ex.ToString());
                     }
                 }

@@ -63,10 +63,11 @@ namespace IXVEVO.Hinch.Server.Web
 
         private static void Serve(TcpClient client)
         {
+            WebSocket webSocket = null;
             try
             {
                 var stream = client.GetStream();
-                var webSocket = Upgrade(stream);
+                webSocket = Upgrade(stream);
                 if (webSocket == null)
                 {
                     client.Close();
@@ -97,6 +98,8 @@ namespace IXVEVO.Hinch.Server.Web
                 logger.LogException(ex);
             }
 
+            // A server whose connection has ended, closed or broken, is no longer sent requests.
+            ServerHandler.RemoveServer(webSocket);
             client.Close();
         }
 
