@@ -13,4 +13,4 @@ for _ in $(seq 1 180); do
     kill -0 $started 2>/dev/null || { cat run.log; exit 1; }
     sleep 1
 done
-STAND_IN_LOG=$PWD/run/server.log dotnet test tests/Web.Tests --no-build
+STAND_IN=$PWD/stubs/Server/bin/Debug/net48 STAND_IN_LOG=$PWD/run/server.log dotnet test tests/Web.Tests --no-build

@@ -25,6 +25,7 @@ namespace IXVEVO.Hinch.Server.Web
 
                         //AJAX Response - through a flag   
                         filterContext.HttpContext.Items["AjaxPermissionDenied"] = true;
+                        filterContext.Result = new EmptyResult();
                     }
                     else
                     {

@@ -103,9 +103,9 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 // This session flag is set on every successful login, whether or not a password
                 // change is required.
                 Session["tokenvalue"] = "update password";
-                // Only the first result is checked for RequiredPasswordChange, which need not be
-                // the entry that validated.
-                if ((isuserValid.FirstOrDefault() != null) && (isuserValid.FirstOrDefault().User.RequiredPasswordChange))
+                // RequiredPasswordChange is read from the entry that validated, which need not be
+                // the first result.
+                if (isuserValid.First(x => x.IsValidCredentials).User.RequiredPasswordChange)
                 {
                     return Json(new { validPasswordChange = true, Status = "Update Password" }, JsonRequestBehavior.AllowGet);
                 }
