@@ -56,6 +56,7 @@ namespace IXVEVO.Hinch.Server.Web
                     break;
 
                 case EventLevel.LogAlways:
+                    logger.Info(message);
                     break;
 
                 default:

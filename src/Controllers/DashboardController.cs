@@ -32,7 +32,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
     [CheckSessionTimeOut]
     public class DashboardController : Controller
     {
-        private readonly static object updateLock = new object();
+        internal readonly static object updateLock = new object();
         private readonly static ILogger logger = UnityConfig.LoggerInstance;
 
         private List<DisplayModel> webMonitorModels = new List<DisplayModel>();
@@ -141,7 +141,6 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
             try
             {
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::Upload - start");
-                var onBoards = new List<OnBoardMonitorDto>();
                 for (var i = 0; i < Request.Files.Count; i++)
                 {
                     var file = Request.Files[i];
@@ -151,6 +150,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
 
                         if (fileName.EndsWith(".csv"))
                         {
+                            var onBoards = new List<OnBoardMonitorDto>();
                             var stream = file.InputStream;
                             var dataTable = new DataTable();
                             using (var csvReader = new CsvReader(new System.IO.StreamReader(stream), true))
@@ -1145,85 +1145,93 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
 
         public static void AddTagToModel(object tagObject)
         {
-            try
+            lock (updateLock)
             {
-                logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::AddTagToModel - Start");
-                Array arg = (Array)tagObject;
-                var monitorList = (List<MonitorDto>)arg.GetValue(0);// Retrieving first parameter
-                var tagDTO = (TagDto)arg.GetValue(1); // Retrieving second parameter 
-                var serverModels = HttpRuntime.Cache["serverModel"] as List<MonitorDto>;
-                foreach (var monitor in monitorList)
+                try
                 {
-                    if (serverModels != null)
-                        foreach (var dto in serverModels)
-                        {
-                            if (monitor.SerialNumber == dto.SerialNumber)
+                    logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::AddTagToModel - Start");
+                    Array arg = (Array)tagObject;
+                    var monitorList = (List<MonitorDto>)arg.GetValue(0);// Retrieving first parameter
+                    var tagDTO = (TagDto)arg.GetValue(1); // Retrieving second parameter 
+                    var serverModels = HttpRuntime.Cache["serverModel"] as List<MonitorDto>;
+                    foreach (var monitor in monitorList)
+                    {
+                        if (serverModels != null)
+                            foreach (var dto in serverModels)
                             {
-                                dto.TagDtOs.Add(tagDTO);
-                                logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Informational, "DashboardController::AddTagToModel - Tag added to model");
+                                if (monitor.SerialNumber == dto.SerialNumber)
+                                {
+                                    dto.TagDtOs.Add(tagDTO);
+                                    logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Informational, "DashboardController::AddTagToModel - Tag added to model");
+                                }
                             }
-                        }
+                    }
+                    HttpRuntime.Cache["webModel"] = CastModel(serverModels);
+                    logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::AddTagToModel - End");
                 }
-                HttpRuntime.Cache["webModel"] = CastModel(serverModels);
-                logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::AddTagToModel - End");
-            }
-            catch (Exception e)
-            {
-                logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
+                catch (Exception e)
+                {
+                    logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
+                }
             }
         }
 
         public static void RemoveTagFromModel(object tagObject)
         {
-            try
+            lock (updateLock)
             {
-                logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::RemoveTagFromModel - Start");
-                Array arg = (Array)tagObject;
-                var monitorList = (List<MonitorDto>)arg.GetValue(0);// Retrieving first parameter
-                var tagDTO = (TagDto)arg.GetValue(1); // Retrieving second parameter 
-                var serverModels = HttpRuntime.Cache["serverModel"] as List<MonitorDto>;
-                foreach (var monitor in monitorList)
+                try
                 {
-                    if (serverModels != null)
-                        foreach (var dto in serverModels)
-                        {
-                            if (monitor.SerialNumber == dto.SerialNumber)
+                    logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::RemoveTagFromModel - Start");
+                    Array arg = (Array)tagObject;
+                    var monitorList = (List<MonitorDto>)arg.GetValue(0);// Retrieving first parameter
+                    var tagDTO = (TagDto)arg.GetValue(1); // Retrieving second parameter 
+                    var serverModels = HttpRuntime.Cache["serverModel"] as List<MonitorDto>;
+                    foreach (var monitor in monitorList)
+                    {
+                        if (serverModels != null)
+                            foreach (var dto in serverModels)
                             {
-                                dto.TagDtOs.RemoveAll(x => x.TagUniqueName == tagDTO.TagUniqueName);
-                                logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Informational,
-                                    "DashboardController::RemoveTagFromModel - Tag removed from model");
+                                if (monitor.SerialNumber == dto.SerialNumber)
+                                {
+                                    dto.TagDtOs.RemoveAll(x => x.TagUniqueName == tagDTO.TagUniqueName);
+                                    logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Informational,
+                                        "DashboardController::RemoveTagFromModel - Tag removed from model");
+                                }
                             }
-                        }
+                    }
+                    HttpRuntime.Cache["webModel"] = CastModel(serverModels);
+                    logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::RemoveTagFromModel - End");
                 }
-                HttpRuntime.Cache["webModel"] = CastModel(serverModels);
-                logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::RemoveTagFromModel - End");
-            }
-            catch (Exception e)
-            {
-                logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
+                catch (Exception e)
+                {
+                    logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
+                }
             }
         }
 
         public static void RemoveMultipleTagsFromModel(object tagObject)
         {
-            try
+            lock (updateLock)
             {
-                logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::RemoveTagFromModel - Start");
-                Array arg = (Array)tagObject;
-                var tagDTOs = (List<TagDto>)arg.GetValue(0); // Retrieving first parameter 
-                var serverModels = HttpRuntime.Cache["serverModel"] as List<MonitorDto>;
-                foreach (var tag in tagDTOs)
+                try
                 {
-                    serverModels?.ForEach(monitor => monitor.TagDtOs.RemoveAll(x => x.TagUniqueName == tag.TagUniqueName));
+                    logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::RemoveTagFromModel - Start");
+                    Array arg = (Array)tagObject;
+                    var tagDTOs = (List<TagDto>)arg.GetValue(0); // Retrieving first parameter 
+                    var serverModels = HttpRuntime.Cache["serverModel"] as List<MonitorDto>;
+                    foreach (var tag in tagDTOs)
+                    {
+                        serverModels?.ForEach(monitor => monitor.TagDtOs.RemoveAll(x => x.TagUniqueName == tag.TagUniqueName));
+                    }
+                    HttpRuntime.Cache["webModel"] = CastModel(serverModels);
+                    logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::RemoveTagFromModel - End");
                 }
-                HttpRuntime.Cache["webModel"] = CastModel(serverModels);
-                logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::RemoveTagFromModel - End");
+                catch (Exception e)
+                {
+                    logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
+                }
             }
-            catch (Exception e)
-            {
-                logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
-            }
-
         }
 
         /// <summary>
