@@ -198,7 +198,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
         public ActionResult DisplayMonitorPartial(int? page, List<string> status, string filter, string filterName, string operatorFilter, string searchFilter, string initialValue, string finalValue, string adGroupId, string dropdownFilter, string dropdownFilterValue)
         {
             Logger.WriteLog(EventLevel.Verbose, "DisplayStatusController::DisplayMonitorPartial - Start");
-            List<DisplayModel> dashboardFilter = null;
+            List<DisplayModel> dashboardFilter = new List<DisplayModel>();
             try
             {
                 ViewBag.status = status;
@@ -236,11 +236,11 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
 
                 if (status != null)
                 {
-                    // status is expected to carry four entries. A display passes if its status
-                    // equals any of them, ignoring case.
-                    if (!string.IsNullOrEmpty(status[0]) || !string.IsNullOrEmpty(status[1]) || !string.IsNullOrEmpty(status[2]) || !string.IsNullOrEmpty(status[3]))
+                    // status carries any number of entries, empty or null for an unchecked box. A
+                    // display passes if its status equals any of them, ignoring case.
+                    if (status.Any(x => !string.IsNullOrEmpty(x)))
                     {
-                        dashboardFilter = dashboardFilter.Where(x => (x.DisplayStatus.ToUpper() == status[0].ToUpper()) || (x.DisplayStatus.ToUpper() == status[1].ToUpper()) || (x.DisplayStatus.ToUpper() == status[2].ToUpper()) || (x.DisplayStatus.ToUpper() == status[3].ToUpper())).ToList();
+                        dashboardFilter = dashboardFilter.Where(x => status.Any(y => y != null && x.DisplayStatus.ToUpper() == y.ToUpper())).ToList();
                         Logger.WriteLog(EventLevel.Verbose, "DisplayStatusController::DisplayMonitorPartial - Filtered using display status");
                     }
                 }
@@ -529,8 +529,8 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
         public JsonResult GetFeatureValue(string monitorId, string serialNumber, int featureEnum)
         {
             List<FeatureValueDto> featureValueDtOs = handler.GetFeatureValueByEnum(Convert.ToInt64(monitorId), FeatureValueType.CURRENT, featureEnum);
-            // First throws on an empty list. The null check covers only a null first entry.
-            var featureValueDto = featureValueDtOs.First();
+            // No current value, or a null first entry, is answered with result false.
+            var featureValueDto = featureValueDtOs.FirstOrDefault();
             if (featureValueDto == null)
             {
                 return Json(new { result = false, value = "" });
@@ -761,9 +761,9 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                             }
                             break;
                         case "Power On Time":
-                            // Range is (initialValue, finalValue]. Unlike the other numeric
-                            // filters, there is no special case when finalValue is 0.
-                            dashboardFilter = webModels.Where(x => ((x.PowerOnTime > initialValue) && !(x.PowerOnTime > finalValue))).ToList();
+                            // Range is (initialValue, finalValue]. As in the other numeric filters,
+                            // a finalValue of 0 leaves the upper end open.
+                            dashboardFilter = webModels.Where(x => ((x.PowerOnTime > initialValue) && (finalValue == 0 || !(x.PowerOnTime > finalValue)))).ToList();
                             break;
                         case "Year of Manufacture":
                             if (finalValue == 0)
@@ -1231,7 +1231,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
         /// <param name="serialList">list of serialnumbers</param>
         /// <returns></returns>
         [ValidateHeaderAntiForgeryToken]
-        public JsonResult ExportToExcel(List<string> monitorIdList, List<string> serialList)
+        public ActionResult ExportToExcel(List<string> monitorIdList, List<string> serialList)
         {
             try
             {
@@ -1259,7 +1259,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 LoginStatusDto loginStatusDtOs = Session["user"] as LoginStatusDto;
                 if (loginStatusDtOs == null)
                 {
-                    RedirectToAction("Login", "Login");
+                    return RedirectToAction("Login", "Login");
                 }
                 userDtOs = serverHandler.GetAllUsers();
                 if (loginStatusDtOs != null)
@@ -1340,8 +1340,8 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 Response.ContentType = "application/octet-stream";
                 // With no pending export, the attachment is sent empty.
                 if (file != null) Response.Write(file);
-                // Response.End ends the request.
-                Response.End();
+                // CompleteRequest ends the request once this action returns.
+                HttpContext.ApplicationInstance.CompleteRequest();
                 Logger.WriteLog(EventLevel.Verbose, "DisplayStatusController::ExportToExcel - Sending file to client");
                 Session.Remove("fileToSave");
             }
@@ -1386,8 +1386,8 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
             catch (Exception ex)
             {
                 Logger.WriteLog(EventLevel.Error, ex.ToString());
+                return Json(new { result = false });
             }
-            // The response is always true. A failure in the send only reaches the log.
             return Json(new { result = true });
         }
 
@@ -1421,14 +1421,20 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                     if (result)
                         deletedSerialNumbers.AddRange(disconnectedSerialNumbers);
                 }
-                // result reflects only the not-connected deletion; the serials of each deletion
-                // that the server confirmed are removed from the cached server list.
+                // result is true when the server confirmed each deletion that was asked for. The
+                // serials of each confirmed deletion leave the cached lists, which are replaced, not
+                // changed, under the lock of the server's monitor updates, so that readers of the old
+                // lists are not disturbed; the not-connected list is built anew on its next request.
+                result = deletedSerialNumbers.Any() && deletedSerialNumbers.Count == (onBoardedSerialNumbers?.Count ?? 0) + (disconnectedSerialNumbers?.Count ?? 0);
                 if (deletedSerialNumbers.Any())
                 {
-                    var serverModel = System.Web.HttpRuntime.Cache["serverModel"] as List<MonitorDto>;
-                    foreach (var serialNumber in deletedSerialNumbers)
-                        serverModel?.RemoveAll(x => x.SerialNumber == serialNumber);
-                    System.Web.HttpRuntime.Cache["serverModel"] = serverModel;
+                    lock (DashboardController.updateLock)
+                    {
+                        var serverModel = (System.Web.HttpRuntime.Cache["serverModel"] as List<MonitorDto>)?.Where(x => !deletedSerialNumbers.Contains(x.SerialNumber)).ToList();
+                        System.Web.HttpRuntime.Cache["serverModel"] = serverModel;
+                        System.Web.HttpRuntime.Cache["webModel"] = CastModel(serverModel);
+                        System.Web.HttpRuntime.Cache.Remove("OnboardModel");
+                    }
                 }
                 Logger.WriteLog(EventLevel.Verbose, "DisplayStatusController::DeleteMonitors - End");
             }
@@ -1476,9 +1482,9 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
             catch (Exception ex)
             {
                 Logger.WriteLog(EventLevel.Error, ex.ToString());
+                return Json(new { result = false });
             }
 
-            // The response is true even when the send throws.
             return Json(new { result = true });
         }
     }

@@ -17,6 +17,7 @@ namespace IXVEVO.Hinch.Server.Web.Tests
                 var filters = new[]
                 {
                     Tuple.Create(new[] { "status", "ON", "status", "", "status", "", "status", "" }, (Func<Row, bool>)(x => x["Status"] == "ON")),
+                    Tuple.Create(new[] { "status", "Not Connected" }, (Func<Row, bool>)(x => x["Status"] == "Not Connected")),
                     Tuple.Create(new[] { "dropdownFilter", "Manufacturer", "dropdownFilterValue", "LENOVO" }, (Func<Row, bool>)(x => x["Manufacturer"] == "LEN")),
                     Tuple.Create(new[] { "dropdownFilter", "Tags", "dropdownFilterValue", "Lobby" }, (Func<Row, bool>)(x => x["Tags"].Contains("Lobby"))),
                     Tuple.Create(new[] { "adGroupId", "3" }, (Func<Row, bool>)(x => x["UserName"] == "viewer")),

@@ -90,6 +90,8 @@ namespace IXVEVO.Hinch.Server.Web.Tests
                 Assert.Equal(new[] { serials[1] }, serials.Where(search.Contains));
 
                 Assert.Equal(true, console.PostJson("DisplayStatus/DeleteMonitors", "onBoardedSerialNumbers", serials[0], "disconnectedSerialNumbers", serials[1])["result"]);
+                Assert.Empty(serials.Where(console.Page("DisplayStatus/ListPartial").Contains));
+                Assert.Empty(console.Monitors().Where(x => serials.Contains(x["SerialNumber"])));
                 Assert.Empty(serials.Where(console.Page("Dashboard/Maintenance").Contains));
                 console.Page("DisplayStatus");
                 Assert.Empty(console.Monitors().Where(x => serials.Contains(x["SerialNumber"])));
