@@ -1231,7 +1231,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
         /// <param name="serialList">list of serialnumbers</param>
         /// <returns></returns>
         [ValidateHeaderAntiForgeryToken]
-        public ActionResult ExportToExcel(List<string> monitorIdList, List<string> serialList)
+        public JsonResult ExportToExcel(List<string> monitorIdList, List<string> serialList)
         {
             try
             {
@@ -1259,7 +1259,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 LoginStatusDto loginStatusDtOs = Session["user"] as LoginStatusDto;
                 if (loginStatusDtOs == null)
                 {
-                    return RedirectToAction("Login", "Login");
+                    RedirectToAction("Login", "Login");
                 }
                 userDtOs = serverHandler.GetAllUsers();
                 if (loginStatusDtOs != null)
