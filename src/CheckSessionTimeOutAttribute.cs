@@ -36,14 +36,14 @@ namespace IXVEVO.Hinch.Server.Web
 
                 if (ctx.Session["user"] != null)
                 {
-                    var isUserAdmin = ctx.Session["user"] as LoginStatusDto;
+                    var loginStatus = ctx.Session["user"] as LoginStatusDto;
 
-                    if (isUserAdmin != null)
+                    if (loginStatus != null)
                     {
                         var hub = GlobalHost.ConnectionManager.GetHubContext<SignalRHub>();
-                        var adminUserName = isUserAdmin.User.UserName;
+                        var userName = loginStatus.User.UserName;
 
-                        hub.Clients.User(adminUserName).updateSession(adminUserName);
+                        hub.Clients.User(userName).updateSession(userName);
                     }
                 }
             }

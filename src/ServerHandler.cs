@@ -1411,9 +1411,9 @@ namespace IXVEVO.Hinch.Server.Web
                 try
                 {
                     logger.WriteLog(EventLevel.Informational, "ServerHandler::SendFirmwareUrl - Server iteration  " + server.Key);
-                    var packetList = new FileParser();
-                    packetList.Url = firmwareUrl;
-                    packetList.FileContent = FileContent.FirmwareUpdate;
+                    var firmwarePacket = new FileParser();
+                    firmwarePacket.Url = firmwareUrl;
+                    firmwarePacket.FileContent = FileContent.FirmwareUpdate;
                     var hosts = monitorList?.Where(r => r.HostPc.ServerName == server.Key);
                     var hostGroups = hosts.GroupBy(host => host.HostPc.MachineName).Select(newGroup => newGroup);
                     try
@@ -1421,15 +1421,15 @@ namespace IXVEVO.Hinch.Server.Web
                         foreach (var hostGroup in hostGroups)
                         {
                             logger.WriteLog(EventLevel.Informational, "ServerHandler::SendFirmwareUrl - hostGroup iteration  " + hostGroup);
-                            var hostList = new Host();
+                            var host = new Host();
                             //Add all hosts in hostsGroup to th packet
                             foreach (var monitorDto in hostGroup)
                             {
-                                hostList.HostName = monitorDto.HostPc.MachineName;
-                                hostList.MonitorSerialNumbers.Add(monitorDto.SerialNumber);
+                                host.HostName = monitorDto.HostPc.MachineName;
+                                host.MonitorSerialNumbers.Add(monitorDto.SerialNumber);
                             }
 
-                            packetList.Hosts.Add(hostList);
+                            firmwarePacket.Hosts.Add(host);
                         }
                     }
                     catch (Exception ex)
@@ -1439,7 +1439,7 @@ namespace IXVEVO.Hinch.Server.Web
                     }
 
                     List<byte> fullPacketData = new List<byte>();
-                    byte[] packetBytes = Utilities.SerializeToStream(packetList).ToArray();
+                    byte[] packetBytes = Utilities.SerializeToStream(firmwarePacket).ToArray();
 
 
                     HeaderPacket header = new HeaderPacket();

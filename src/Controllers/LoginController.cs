@@ -75,37 +75,37 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
             // between requests.
             ServerHandler serverHandler = new ServerHandler();
             var users = serverHandler.GetUserByUserName(username);
-            byte[] passwordHash;
+            byte[] salt;
             if (users != null && users.Count > 0)
             {
                 // Only the first matching user's salt is used, even when several servers return a
                 // user with this name.
-                passwordHash = users.FirstOrDefault().Salt;
+                salt = users.FirstOrDefault().Salt;
             }
             else
             {
                 // For an unknown user an eight-byte zero array is passed as the salt, so GetLogin
                 // is still called and an empty result still reports that no server is connected.
-                passwordHash = new byte[8];
+                salt = new byte[8];
             }
-            var isuserValid = serverHandler.GetLogin(username, password, passwordHash);
+            var loginStatuses = serverHandler.GetLogin(username, password, salt);
 
             // One server accepting the credentials is enough, even if the other servers reject
             // them.
-            if (isuserValid.Any(x => x.IsValidCredentials))
+            if (loginStatuses.Any(x => x.IsValidCredentials))
             {
                 // Informational log - validated user.
                 logger.WriteLog(EventLevel.Informational, "Login::validated user - successfully");
                 // The cookie is non-persistent (false), so it ends when the browser closes.
                 FormsAuthentication.SetAuthCookie(username, false);
-                Session["user"] = isuserValid.First(x => x.IsValidCredentials);
-                Session["UserName"] = isuserValid.First(x => x.IsValidCredentials).User.UserName;
+                Session["user"] = loginStatuses.First(x => x.IsValidCredentials);
+                Session["UserName"] = loginStatuses.First(x => x.IsValidCredentials).User.UserName;
                 // This session flag is set on every successful login, whether or not a password
                 // change is required.
                 Session["tokenvalue"] = "update password";
                 // RequiredPasswordChange is read from the entry that validated, which need not be
                 // the first result.
-                if (isuserValid.First(x => x.IsValidCredentials).User.RequiredPasswordChange)
+                if (loginStatuses.First(x => x.IsValidCredentials).User.RequiredPasswordChange)
                 {
                     return Json(new { validPasswordChange = true, Status = "Update Password" }, JsonRequestBehavior.AllowGet);
                 }
@@ -114,13 +114,13 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                     return Json(new { isValidCredentials = true, Status = "Login successful", IsServerNotPresent = false, IsValidUserCredentials = false }, JsonRequestBehavior.AllowGet);
                 }
             }
-            else if (isuserValid.Count <= 0)
+            else if (loginStatuses.Count <= 0)
             {
                 // Informational log - no server connected
                 logger.WriteLog(EventLevel.Informational, "Login::No server connected");
                 return Json(new { isValidCredentials = false, IsServerNotPresent = true, IsValidUserCredentials = false });
             }
-            else if (!isuserValid.Any(x => x.IsValidCredentials))
+            else if (!loginStatuses.Any(x => x.IsValidCredentials))
             {
                 // Informational log - Invalid user credentails.
                 logger.WriteLog(EventLevel.Informational, "Login::Invalid user name or password");
@@ -129,7 +129,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 return Json(new { isValidCredentials = false, IsServerNotPresent = false, IsValidUserCredentials = true });
             }
 
-            // This line is reached only if isuserValid is non-empty, holds no valid entry and
+            // This line is reached only if loginStatuses is non-empty, holds no valid entry and
             // still fails the previous branch.
             return Json(new { isValidCredentials = false, IsServerNotPresent = false, IsValidUserCredentials = false });
         }
