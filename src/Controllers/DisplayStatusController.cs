@@ -383,7 +383,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
         /// <returns></returns>
         public ActionResult MonitorControl(string monitorId, string serialNumber)
         {
-            DisplayModel warehouseModel;
+            DisplayModel displayModel;
             ControlModel controlModel = new ControlModel
             {
                 DisplayModels = new List<DisplayModel>(),
@@ -397,7 +397,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
 
                 // First throws if the id and serial pair is not in the cached list. The catch then
                 // returns an empty control model.
-                warehouseModel = webMonitorModels.First(x => x.MonitorId == Convert.ToInt64(monitorId) && x.SerialNumber == serialNumber);
+                displayModel = webMonitorModels.First(x => x.MonitorId == Convert.ToInt64(monitorId) && x.SerialNumber == serialNumber);
                 Logger.WriteLog(EventLevel.Verbose, "DisplayStatusController::MonitorControl - filtered the model with serial number");
 
                 List<FeatureValueDto> featureValueDtOs = handler.GetMonitorFeatureValue(Convert.ToInt64(monitorId), FeatureValueType.CURRENT);
@@ -406,7 +406,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 // These Feature objects come from webMonitorModels, which SetSession takes from
                 // the application cache, so the values written below are set on those same
                 // objects.
-                List<Feature> features = warehouseModel.Feature;
+                List<Feature> features = displayModel.Feature;
 
                 foreach (var featureValue in featureValueDtOs)
                 {
@@ -481,9 +481,9 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 }
                 Logger.WriteLog(EventLevel.Verbose, "DisplayStatusController::MonitorControl - features added to model");
                 List<ProfileModel> profiles = CastProfile(profileDtOs);
-                warehouseModel.Feature = features;
-                warehouseModel.Tags = handler.GetAssignedTags(serialNumber);
-                controlModel.DisplayModels.Add(warehouseModel);
+                displayModel.Feature = features;
+                displayModel.Tags = handler.GetAssignedTags(serialNumber);
+                controlModel.DisplayModels.Add(displayModel);
                 controlModel.Profiles = profiles;
                 var scheduledays = handler.GetSchedule(Convert.ToInt64(monitorId));
                 if (scheduledays != null && scheduledays.Count > 0)
@@ -492,7 +492,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                     // for display.
                     if (Convert.ToDateTime(scheduledays.First().EndDate).Date == DateTime.Now.Date)
                     {
-                        (scheduledays.First()).OccursType = OccursType.Once;
+                        scheduledays.First().OccursType = OccursType.Once;
                     }
                 }
                 //remove the record when the date intended is already passed
@@ -547,17 +547,17 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
         public JsonResult Getfirmwarestatus(string serialNumber)
         {
 
-            List<TransferStatusDto> transferStatusDto = handler.GetFirmwareStatus(serialNumber);
+            List<TransferStatusDto> transferStatusDtOs = handler.GetFirmwareStatus(serialNumber);
             // No status entries, or a null first entry, is reported as still "Executing".
-            if (transferStatusDto.Count > 0)
+            if (transferStatusDtOs.Count > 0)
             {
-                var featureValueDto = transferStatusDto.First();
-                if (featureValueDto == null)
+                var transferStatusDto = transferStatusDtOs.First();
+                if (transferStatusDto == null)
                 {
                     return Json(new { result = true, status = "Executing", statusmessage = "" });
                 }
 
-                return Json(new { result = true, status = featureValueDto.AckStatus, statusmessage = featureValueDto.StatusMessage });
+                return Json(new { result = true, status = transferStatusDto.AckStatus, statusmessage = transferStatusDto.StatusMessage });
             }
             return Json(new { result = true, status = "Executing", statusmessage = "" });
 
@@ -582,7 +582,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
             {
                 Logger.WriteLog(EventLevel.Verbose, "DisplayStatusController::BatchControl - Start");
                 SetSession();
-                DisplayModel warehouseModel = new DisplayModel();
+                DisplayModel displayModel = new DisplayModel();
 
                 // A monitor is selected only if both its id and its serial number appear in the
                 // request lists.
@@ -619,20 +619,20 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                         }
                     }
                 }
-                foreach (MonitorFeatureDto monitor in monitorFeatures)
+                foreach (MonitorFeatureDto monitorFeature in monitorFeatures)
                 {
                     Feature feature = new Feature();
-                    feature.FeatureEnum = monitor.Feature.FeatureEnum;
+                    feature.FeatureEnum = monitorFeature.Feature.FeatureEnum;
                     feature.IsSubFeature = false;
-                    feature.FeatureType = monitor.Feature.FeatureType;
-                    foreach (SubFeatureDto subfeature in subFeatures)
+                    feature.FeatureType = monitorFeature.Feature.FeatureType;
+                    foreach (SubFeatureDto subFeatureDto in subFeatures)
                     {
-                        if (subfeature.MonitorFeature.Feature.FeatureEnum == monitor.Feature.FeatureEnum)
+                        if (subFeatureDto.MonitorFeature.Feature.FeatureEnum == monitorFeature.Feature.FeatureEnum)
                         {
-                            SubFeature subfeature1 = new SubFeature();
-                            subfeature1.SubFeatureEnum = subfeature.SubFeatureEnum;
-                            subfeature1.SubFeatureName = subfeature.SubFeatureName;
-                            feature.SubFeature.Add(subfeature1);
+                            SubFeature subFeature = new SubFeature();
+                            subFeature.SubFeatureEnum = subFeatureDto.SubFeatureEnum;
+                            subFeature.SubFeatureName = subFeatureDto.SubFeatureName;
+                            feature.SubFeature.Add(subFeature);
                             feature.IsSubFeature = true;
                         }
                     }
@@ -641,10 +641,10 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 Logger.WriteLog(EventLevel.Verbose, "DisplayStatusController::BatchControl - features added to model");
                 ViewBag.currentTab = filter;
                 List<ProfileModel> profiles = CastProfile(profileDtOs);
-                warehouseModel.Feature = new List<Feature>();
-                warehouseModel.Feature = features;
-                warehouseModel.Tags = tagDtOs;
-                controlModel.DisplayModels.Add(warehouseModel);
+                displayModel.Feature = new List<Feature>();
+                displayModel.Feature = features;
+                displayModel.Tags = tagDtOs;
+                controlModel.DisplayModels.Add(displayModel);
                 controlModel.Profiles = profiles;
                 Logger.WriteLog(EventLevel.Verbose, "DisplayStatusController::BatchControl - Profiles added to model");
             }
@@ -810,44 +810,44 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 System.Web.HttpRuntime.Cache["ADModel"] = userDtOs;
                 foreach (MonitorDto serverModel in serverModels)
                 {
-                    DisplayModel warehouseModel = new DisplayModel();
+                    DisplayModel displayModel = new DisplayModel();
                     // Only ON maps to "ON". STANDBY, SUSPEND and every other state become "Not
                     // Connected", the same strings the status dropdown and filters compare
                     // against.
                     if (serverModel.DisplayStatus == IXVEVO.Displays.Enum.DisplayStatus.On)
                     {
-                        warehouseModel.DisplayStatus = "ON";
+                        displayModel.DisplayStatus = "ON";
                     }
                     else if (serverModel.DisplayStatus == IXVEVO.Displays.Enum.DisplayStatus.STANDBY)
                     {
-                        warehouseModel.DisplayStatus = "Not Connected";
+                        displayModel.DisplayStatus = "Not Connected";
                     }
                     else if (serverModel.DisplayStatus == IXVEVO.Displays.Enum.DisplayStatus.SUSPEND)
                     {
-                        warehouseModel.DisplayStatus = "Not Connected";
+                        displayModel.DisplayStatus = "Not Connected";
                     }
                     else
                     {
-                        warehouseModel.DisplayStatus = "Not Connected";
+                        displayModel.DisplayStatus = "Not Connected";
                     }
 
-                    warehouseModel.Manufacturer = serverModel.Manufacture;
-                    warehouseModel.HostName = serverModel.HostPc.MachineName;
+                    displayModel.Manufacturer = serverModel.Manufacture;
+                    displayModel.HostName = serverModel.HostPc.MachineName;
                     // Power consumption is always 0 here, so a Power Consumption filter keeps a
                     // display only when initialValue is 0 or less.
-                    warehouseModel.PowerConsumption = 0;
-                    warehouseModel.YearOfManufacture = Convert.ToInt32(serverModel.YoM);
-                    warehouseModel.BackLightAge = Convert.ToInt32(serverModel.BackLightHours);
-                    warehouseModel.SerialNumber = serverModel.SerialNumber;
-                    warehouseModel.MonitorId = serverModel.MonitorId;
-                    warehouseModel.PartNumber = string.IsNullOrEmpty(serverModel.PartNumber) ? "Unknown" : serverModel.PartNumber;
-                    warehouseModel.PhysicalLocation = serverModel.Location == null || string.IsNullOrEmpty(serverModel.Location.LocationName) ? "Unknown" : serverModel.Location.LocationName;
-                    warehouseModel.HostIp = serverModel.HostPc.HostIp;
-                    warehouseModel.ModelNumber = serverModel.Model.ModelName;
-                    warehouseModel.PurchaseDate = "Unknown";
-                    warehouseModel.UserName = serverModel.LastActiveUserName;
-                    warehouseModel.Tags = serverModel.TagDtOs;
-                    warehouseModel.isLegacy = serverModel.IsLegacy;
+                    displayModel.PowerConsumption = 0;
+                    displayModel.YearOfManufacture = Convert.ToInt32(serverModel.YoM);
+                    displayModel.BackLightAge = Convert.ToInt32(serverModel.BackLightHours);
+                    displayModel.SerialNumber = serverModel.SerialNumber;
+                    displayModel.MonitorId = serverModel.MonitorId;
+                    displayModel.PartNumber = string.IsNullOrEmpty(serverModel.PartNumber) ? "Unknown" : serverModel.PartNumber;
+                    displayModel.PhysicalLocation = serverModel.Location == null || string.IsNullOrEmpty(serverModel.Location.LocationName) ? "Unknown" : serverModel.Location.LocationName;
+                    displayModel.HostIp = serverModel.HostPc.HostIp;
+                    displayModel.ModelNumber = serverModel.Model.ModelName;
+                    displayModel.PurchaseDate = "Unknown";
+                    displayModel.UserName = serverModel.LastActiveUserName;
+                    displayModel.Tags = serverModel.TagDtOs;
+                    displayModel.isLegacy = serverModel.IsLegacy;
 
                     foreach (var monitorFeature in serverModel.MonitorFeatures)
                     {
@@ -857,21 +857,21 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                         feature.FeatureValue = "";
                         feature.IsSubFeature = false;
                         feature.FeatureType = monitorFeature.Feature.FeatureType;
-                        foreach (SubFeatureDto subfeature in serverModel.SubFeatures)
+                        foreach (SubFeatureDto subFeatureDto in serverModel.SubFeatures)
                         {
-                            if (subfeature.MonitorFeature.MonitorFeatureId == monitorFeature.MonitorFeatureId)
+                            if (subFeatureDto.MonitorFeature.MonitorFeatureId == monitorFeature.MonitorFeatureId)
                             {
-                                SubFeature subfeature1 = new SubFeature();
-                                subfeature1.SubFeatureEnum = subfeature.SubFeatureEnum;
-                                subfeature1.SubFeatureValue = "";
-                                subfeature1.SubFeatureName = subfeature.SubFeatureName;
-                                feature.SubFeature.Add(subfeature1);
+                                SubFeature subFeature = new SubFeature();
+                                subFeature.SubFeatureEnum = subFeatureDto.SubFeatureEnum;
+                                subFeature.SubFeatureValue = "";
+                                subFeature.SubFeatureName = subFeatureDto.SubFeatureName;
+                                feature.SubFeature.Add(subFeature);
                                 feature.IsSubFeature = true;
                             }
                         }
-                        warehouseModel.Feature.Add(feature);
+                        displayModel.Feature.Add(feature);
                     }
-                    webModels.Add(warehouseModel);
+                    webModels.Add(displayModel);
                 }
                 List<ADModel> adModels = new List<ADModel>();
                 foreach (UserDto userDto in userDtOs)
@@ -1167,7 +1167,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 handler = new ServerHandler();
                 SetSession();
                 List<MonitorDto> monitors = new List<MonitorDto>();
-                if (count == 1)
+                if (count == Constants.SingleMonitor)
                 {
                     MonitorDto monitor = serverMonitorModels.First(x => x.MonitorId == Convert.ToInt64(monitorId) && x.SerialNumber == serialNumber);
                     monitors.Add(monitor);
@@ -1238,8 +1238,8 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 Logger.WriteLog(EventLevel.Verbose, "DisplayStatusController::ExportToExcel - Start");
                 SetSession();
                 ServerHandler serverHandler = new ServerHandler();
-                List<DisplayModel> warehouseModels = webMonitorModels.Where(x => monitorIdList.Any(z => x.MonitorId == Convert.ToInt64(z))).ToList();
-                warehouseModels = warehouseModels.Where(x => serialList.Any(z => x.SerialNumber == z)).ToList();
+                List<DisplayModel> displayModels = webMonitorModels.Where(x => monitorIdList.Any(z => x.MonitorId == Convert.ToInt64(z))).ToList();
+                displayModels = displayModels.Where(x => serialList.Any(z => x.SerialNumber == z)).ToList();
                 Logger.WriteLog(EventLevel.Verbose, "DisplayStatusController::ExportToExcel - Filtered selected monitors");
                 DataTable dataTable = new DataTable();
                 var properties = typeof(DisplayModel).GetProperties(BindingFlags.Public | BindingFlags.Instance);
@@ -1247,33 +1247,33 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 {
                     dataTable.Columns.Add(property.Name);
                 }
-                foreach (DisplayModel warehouseModel in warehouseModels)
+                foreach (DisplayModel displayModel in displayModels)
                 {
                     var row = new object[properties.Length];
                     for (int i = 0; i < properties.Length; i++)
-                        row[i] = properties[i].GetValue(warehouseModel, null);
+                        row[i] = properties[i].GetValue(displayModel, null);
 
                     dataTable.Rows.Add(row);
                 }
 
-                LoginStatusDto loginStatusDtOs = Session["user"] as LoginStatusDto;
-                if (loginStatusDtOs == null)
+                LoginStatusDto loginStatusDto = Session["user"] as LoginStatusDto;
+                if (loginStatusDto == null)
                 {
                     RedirectToAction("Login", "Login");
                 }
                 userDtOs = serverHandler.GetAllUsers();
-                if (loginStatusDtOs != null)
+                if (loginStatusDto != null)
                 {
                     // The stored login is refreshed from the current user list so that the
                     // configured export fields are up to date.
-                    loginStatusDtOs.User = userDtOs.Find(x => x.UserName == loginStatusDtOs.User.UserName);
+                    loginStatusDto.User = userDtOs.Find(x => x.UserName == loginStatusDto.User.UserName);
                     // With no fields configured, the client is asked to choose them (select=true)
                     // and nothing is exported.
-                    if (loginStatusDtOs.User.ExportChartFields == null || loginStatusDtOs.User.ExportChartFields.Trim() == "")
+                    if (loginStatusDto.User.ExportChartFields == null || loginStatusDto.User.ExportChartFields.Trim() == "")
                     {
                         return Json(new { result = false, select = true });
                     }
-                    List<string> fields = loginStatusDtOs.User.ExportChartFields.Trim().Split(',').ToList();
+                    List<string> fields = loginStatusDto.User.ExportChartFields.Trim().Split(',').ToList();
                     // The first pass compares names case-insensitively and removes columns while
                     // indexing forward through the collection.
                     for (int i = 0; i < dataTable.Columns.Count; i++)
@@ -1368,7 +1368,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 Logger.WriteLog(EventLevel.Verbose, "DisplayStatusController::SendMessage - Start");
                 SetSession();
                 List<MonitorDto> monitors = new List<MonitorDto>();
-                if (count == 1)
+                if (count == Constants.SingleMonitor)
                 {
                     MonitorDto model = serverMonitorModels.First(x => x.MonitorId == Convert.ToInt64(monitorId) && x.SerialNumber == serialNumber);
                     monitors.Add(model);
