@@ -703,23 +703,23 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
 
                     #region BackLightHours
 
-                    if (monitor.BackLightHours < 720)
+                    if (monitor.BackLightHours < Constants.OneMonthHours)
                     {
                         dashBoardStatusDto.BackLightHours.OneMonthCount++;
                     }
-                    else if (monitor.BackLightHours < 2160)
+                    else if (monitor.BackLightHours < Constants.ThreeMonthHours)
                     {
                         dashBoardStatusDto.BackLightHours.ThreeMonthCount++;
                     }
-                    else if (monitor.BackLightHours < 4320)
+                    else if (monitor.BackLightHours < Constants.SixMonthHours)
                     {
                         dashBoardStatusDto.BackLightHours.SixMonthCount++;
                     }
-                    else if (monitor.BackLightHours < 8760)
+                    else if (monitor.BackLightHours < Constants.OneYearHours)
                     {
                         dashBoardStatusDto.BackLightHours.UpToOneYearCount++;
                     }
-                    else if (monitor.BackLightHours >= 8760)
+                    else if (monitor.BackLightHours >= Constants.OneYearHours)
                     {
                         dashBoardStatusDto.BackLightHours.AboveOneYearCount++;
                     }
@@ -849,13 +849,13 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                         {
                             if (subFeature.MonitorFeature.MonitorFeatureId == monitorFeature.MonitorFeatureId)
                             {
-                                var subFeatureList = new SubFeature()
+                                var subFeatureModel = new SubFeature()
                                 {
                                     SubFeatureEnum = subFeature.SubFeatureEnum,
                                     SubFeatureValue = "",
                                     SubFeatureName = subFeature.SubFeatureName
                                 };
-                                feature.SubFeature.Add(subFeatureList);
+                                feature.SubFeature.Add(subFeatureModel);
                                 feature.IsSubFeature = true;
                             }
                         }
@@ -889,13 +889,13 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 var newGuid = Guid.NewGuid();
                 //To get rid of '+' and '/' in tagNameUnique as it interferes with the sql statement delete from the database
                 var tagUniqueName = Regex.Replace(Convert.ToBase64String(newGuid.ToByteArray()), "[/+=]", "");
-                var tags = new TagDto();
+                var tag = new TagDto();
                 var tagList = new List<TagDto>();
 
-                tags.TagName = tagName;
-                tags.TagUniqueName = tagUniqueName.ToString();
+                tag.TagName = tagName;
+                tag.TagUniqueName = tagUniqueName;
                 var serverHandler = new ServerHandler();
-                tagList.Add(tags);
+                tagList.Add(tag);
                 saveTagStatus = serverHandler.SaveTag(tagList); 
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::SaveTag - Command send to server");
             }
@@ -952,8 +952,8 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
 
                 foreach (var tag in tagList)
                 {
-                    var tag1 = new TagDto { TagUniqueName = tag };
-                    tagDtOs.Add(tag1);
+                    var tagDto = new TagDto { TagUniqueName = tag };
+                    tagDtOs.Add(tagDto);
                 }
                 deleteStatus = serverHandler.DeleteTag(tagUniqueName);
 
@@ -1013,7 +1013,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 var serverHandler = new ServerHandler();
                 var monitorList = new List<MonitorDto>();
                 var tagDto = new TagDto { TagId = Convert.ToInt64(tagId), TagUniqueName = tagUniqueName };
-                var tagDto1 = new List<TagDto>() { tagDto };
+                var tagList = new List<TagDto>() { tagDto };
 
                 if (HttpRuntime.Cache["serverModel"] != null && HttpRuntime.Cache["serverModel"] as List<MonitorDto> != null && (HttpRuntime.Cache["serverModel"] as List<MonitorDto>).Any())
                 {
@@ -1025,7 +1025,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                     webMonitorModels = CastModel(serverMonitorModels);
                 }
 
-                if (count == 1)
+                if (count == Constants.SingleMonitor)
                 {
                     var model = serverMonitorModels?.First(x => x.MonitorId == Convert.ToInt64(monitorId) && x.SerialNumber == serialNumber) ?? new MonitorDto();
                     monitorList.Add(model);
@@ -1035,7 +1035,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                     monitorList = Session["modellist"] as List<MonitorDto>;
                     Session["modellist"] = monitorList;
                 }
-                removeTagStatus = serverHandler.RemoveTag(monitorList, tagDto1);
+                removeTagStatus = serverHandler.RemoveTag(monitorList, tagList);
                 if (removeTagStatus)
                 {
                     object[] tagObject = { monitorList, tagDto };// Creating array of objects to pass multiple objects as parameter
@@ -1115,7 +1115,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                     serverMonitorModels = ServerHandler.GetAllMonitors();
                     webMonitorModels = CastModel(serverMonitorModels);
                 }
-                if (count == 1)
+                if (count == Constants.SingleMonitor)
                 {
                     var model = serverMonitorModels?.First(
                         x => x.MonitorId == Convert.ToInt64(monitorId) && x.SerialNumber == serialNumber);
@@ -1287,7 +1287,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                     serverMonitorModels = ServerHandler.GetAllMonitors();
                     webMonitorModels = CastModel(serverMonitorModels);
                 }
-                if (count == 1)
+                if (count == Constants.SingleMonitor)
                 {
                     var model = serverMonitorModels?.First(
                         x => x.MonitorId == Convert.ToInt64(monitorId) && x.SerialNumber == serialNumber);
@@ -1311,20 +1311,18 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                             if (schedulerDTOList != null && schedulerDTOList.Count > 0)
                             {
                                 schedulerDto.SchedulerUniqueName = schedulerDTOList.FirstOrDefault()?.SchedulerUniqueName ??
-                                                                   schedulerUniqueName.ToString();
+                                                                   schedulerUniqueName;
                             }
                             else
                             {
-                                schedulerDto.SchedulerUniqueName = schedulerUniqueName.ToString();
+                                schedulerDto.SchedulerUniqueName = schedulerUniqueName;
                             }
                             schedulerDto.StartTime = sTime;
                             schedulerDto.EndDate = eDate;
                             schedulerDto.IsEndDateNone = isEndDateNone;
                             schedulerDto.Monitor = monitor;
-                            var off = (SubVcpFunction)Enum.Parse(typeof(SubVcpFunction), powerOff, true);
-                            schedulerDto.PowerOption = off;
-                            var occur = (OccursType)Enum.Parse(typeof(OccursType), occurs, true);
-                            schedulerDto.OccursType = occur;
+                            schedulerDto.PowerOption = (SubVcpFunction)Enum.Parse(typeof(SubVcpFunction), powerOff, true);
+                            schedulerDto.OccursType = (OccursType)Enum.Parse(typeof(OccursType), occurs, true);
 
                             DaysOfWeek? weekResult = null;
 
@@ -1418,7 +1416,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                     serverMonitorModels = ServerHandler.GetAllMonitors();
                     webMonitorModels = CastModel(serverMonitorModels);
                 }
-                if (count == 1)
+                if (count == Constants.SingleMonitor)
                 {
                     var model = serverMonitorModels?.First(
                         x => x.MonitorId == Convert.ToInt64(monitorId) && x.SerialNumber == serialNumber);
@@ -1590,10 +1588,10 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 var serverHandler = new ServerHandler();
 
                 var users = serverHandler.GetAllUsers();
-                bool isChanged = users.Find(x => x.UserName == Session["UserName"].ToString()).IsDefaultUser ||
+                bool canChange = users.Find(x => x.UserName == Session["UserName"].ToString()).IsDefaultUser ||
                                  Session["UserName"].ToString() == userName;
 
-                if (isChanged)
+                if (canChange)
                 {
                     var updatedUsers = new List<UserDto>();
                     var loginStatus = Session["user"] as LoginStatusDto;
@@ -1641,10 +1639,10 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                     var updatedUsers = new List<UserDto>();
                     var users = serverHandler.GetAllUsers();
                     var loginStatus = Session["user"] as LoginStatusDto;
-                    bool isChanged = users.Find(x => x.UserName == Session["UserName"].ToString()).IsDefaultUser ||
+                    bool canChange = users.Find(x => x.UserName == Session["UserName"].ToString()).IsDefaultUser ||
                                      Session["UserName"].ToString() == userName;
 
-                    if (isChanged)
+                    if (canChange)
                     {
                         if (type == 1)
                         {
@@ -1756,9 +1754,9 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 var serverHandler = new ServerHandler();
                 var users = serverHandler.GetAllUsers();
 
-                bool isChanged = users.Find(x => x.UserName == Session["UserName"].ToString()).IsDefaultUser ||
+                bool canChange = users.Find(x => x.UserName == Session["UserName"].ToString()).IsDefaultUser ||
                                  Session["UserName"].ToString() == userName;
-                if (isChanged)
+                if (canChange)
                 {
                     var isDeleted = serverHandler.DeleteUser(userName);
                     logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::DeleteUser - End");
