@@ -16,7 +16,6 @@ using IXVEVO.Displays.Log;
 using IXVEVO.Hinch.Server.Web.Common;
 using IXVEVO.Hinch.Server.Web.Filters;
 using IXVEVO.Hinch.Server.Web.Models;
-using IXVEVO.Hinch.Server.Web.Utils;
 using IXVEVO.Hinch.Server.Web.ViewModels;
 using IXVEVO.Hinch.Server.Web.WebHub;
 using LumenWorks.Framework.IO.Csv;
@@ -183,7 +182,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
             }
             logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::Upload - End");
 
-            return Json(new EntityJson<bool>(uploaded));
+            return Json(new Tuple<bool>(uploaded));
         }
 
         /// <summary>
@@ -206,7 +205,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
 
             logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose,
                 "DashboardController::ChangeTheme - End");
-            return Json(new EntityJson<bool>(true));
+            return Json(new Tuple<bool>(true));
         }
 
         /// <summary>
@@ -452,7 +451,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
             }
             logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::FilterChart - End");
-            return Json(new EntityJson<bool>(true));
+            return Json(new Tuple<bool>(true));
         }
 
         /// <summary>
@@ -516,7 +515,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
             }
             
             logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::SaveProfile - End");
-            return Json(new EntityJson<bool>(profileSaved));
+            return Json(new Tuple<bool>(profileSaved));
         }
 
         /// <summary>
@@ -580,7 +579,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
             }
             logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::UpdateProfile - End");
-            return Json(new EntityJson<bool>(profileSaved));
+            return Json(new Tuple<bool>(profileSaved));
         }
 
         /// <summary>
@@ -604,7 +603,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
             }
             logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::DeleteProfile - End");
-            return Json(new EntityJson<bool>(deleteStatus));
+            return Json(new Tuple<bool>(deleteStatus));
         }
 
         /// <summary>
@@ -904,7 +903,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
             }
             logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::SaveTag - End");
-            return Json(new EntityJson<bool>(saveTagStatus));
+            return Json(new Tuple<bool>(saveTagStatus));
         }
 
         /// <summary>
@@ -935,7 +934,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
             {
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
             }
-            return Json(new EntityJson<bool>(deleteStatus));
+            return Json(new Tuple<bool>(deleteStatus));
         }
 
         [ValidateHeaderAntiForgeryToken]
@@ -969,7 +968,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
             {
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
             }
-            return Json(new EntityJson<bool>(deleteStatus));
+            return Json(new Tuple<bool>(deleteStatus));
         }
                 
         /// <summary>
@@ -1048,7 +1047,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
             }
             logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::RemoveTag - End");
-            return Json(new EntityJson<bool>(removeTagStatus));
+            return Json(new Tuple<bool>(removeTagStatus));
         }
 
         /// <summary>
@@ -1082,7 +1081,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
             }
             logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::UpdateTag - End");
-            return Json(new EntityJson<bool>(updateStatus));
+            return Json(new Tuple<bool>(updateStatus));
         }
 
         /// <summary>
@@ -1140,7 +1139,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
             }
             logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::ApplyTag - End");
-            return Json(new EntityJson<bool>(applyTagStatus));
+            return Json(new Tuple<bool>(applyTagStatus));
         }
 
         public static void AddTagToModel(object tagObject)
@@ -1271,7 +1270,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
 
                 if (eDate < DateTime.Now)
                 {
-                    return Json(new EntityJson<bool>(false));
+                    return Json(new Tuple<bool>(false));
                 }
 
                 var serverHandler = new ServerHandler();
@@ -1387,7 +1386,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
             }
 
             logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::SaveSchedule - End");
-            return Json(new EntityJson<bool>(scheduleStatus));
+            return Json(new Tuple<bool>(scheduleStatus));
         }
 
         /// <summary>
@@ -1450,7 +1449,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
             }
 
             logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::DeleteSchedule - End");
-            return Json(new EntityJson<bool>(scheduleStatus));
+            return Json(new Tuple<bool>(scheduleStatus));
         }
 
         /// <summary>
@@ -1465,7 +1464,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
             
             var timeString = timeNow.ToString(timeFormat);
             var dateString = timeNow.ToString(dateFormat);
-            return Json(new EntityJson<bool,string,string> (true,timeString,dateString));
+            return Json(new Tuple<bool,string,string> (true,timeString,dateString));
         }
 
         /// <summary>
@@ -1606,15 +1605,15 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                     }
 
                     logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::ApplyExportSettings - End");
-                    return Json(new EntityJson<bool>(isSaved));
+                    return Json(new Tuple<bool>(isSaved));
                 }
                 
-                return Json(new EntityJson<bool>(false));
+                return Json(new Tuple<bool>(false));
             }
             catch (Exception e)
             {
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
-                return Json(new EntityJson<bool>(false));
+                return Json(new Tuple<bool>(false));
             }
         }
 
@@ -1655,7 +1654,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                                 {
                                     if (newPassword == password)
                                     {
-                                        return Json(new EntityJson<bool, bool, bool, bool>(false, true, true, false));
+                                        return Json(new Tuple<bool, bool, bool, bool>(false, true, true, false));
                                     }
                                     else
                                     {
@@ -1666,12 +1665,12 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                                 }
                                 else
                                 {
-                                    return Json(new EntityJson<bool, bool, bool, bool>(false, true, false,true));
+                                    return Json(new Tuple<bool, bool, bool, bool>(false, true, false,true));
                                 }
                             }
                             else
                             {
-                                return Json(new EntityJson<bool, bool, bool, bool>(false, true, false, true));
+                                return Json(new Tuple<bool, bool, bool, bool>(false, true, false, true));
                             }
                         }
                         else if (type == 2 && loginStatus.User.IsDefaultUser && loginStatus.User.UserName != userName)
@@ -1684,7 +1683,7 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                         {
                             if (users.Any(x => x.UserName == userName))
                             {
-                                return Json(new EntityJson<bool>(false));
+                                return Json(new Tuple<bool>(false));
                             }
                             var user = new UserDto()
                             {
@@ -1698,20 +1697,20 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                         }
                         else
                         {
-                            return Json(new EntityJson<bool>(false));
+                            return Json(new Tuple<bool>(false));
                         }
                         var isSaved = serverHandler.SaveOrUpdateUser(updatedUsers);
                         logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::SaveOrUpdateUser - End");
-                        return Json(new EntityJson<bool, bool, bool>(isSaved, true, true));
+                        return Json(new Tuple<bool, bool, bool>(isSaved, true, true));
                     }
-                    return Json(new EntityJson<bool, bool, bool, bool>(false, true, true, true));
+                    return Json(new Tuple<bool, bool, bool, bool>(false, true, true, true));
                 }
-                return Json(new EntityJson<bool, bool, bool, bool>(false, false, true, true));
+                return Json(new Tuple<bool, bool, bool, bool>(false, false, true, true));
             }
             catch (Exception e)
             {
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
-                return Json(new EntityJson<bool, bool, bool, bool>(false,true, true, true));
+                return Json(new Tuple<bool, bool, bool, bool>(false,true, true, true));
 
             }
         }
@@ -1760,15 +1759,15 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 {
                     var isDeleted = serverHandler.DeleteUser(userName);
                     logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::DeleteUser - End");
-                    return Json(new EntityJson<bool>(isDeleted));
+                    return Json(new Tuple<bool>(isDeleted));
                 }
                 
-                return Json(new EntityJson<bool>(false));
+                return Json(new Tuple<bool>(false));
             }
             catch (Exception e)
              {
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
-                return Json(new EntityJson<bool>(false));
+                return Json(new Tuple<bool>(false));
              }
         }
 
@@ -1786,12 +1785,12 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 HttpRuntime.Cache["serverModel"] = "";
                 HttpRuntime.Cache["webModel"] = "";
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::Refresh - End");
-                return Json(new EntityJson<bool>(true), JsonRequestBehavior.AllowGet);
+                return Json(new Tuple<bool>(true), JsonRequestBehavior.AllowGet);
             }
             catch (Exception e)
             {
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
-                return Json(new EntityJson<bool>(false));
+                return Json(new Tuple<bool>(false));
             }
         }
 
@@ -1847,12 +1846,12 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
 
                 var isSaved = serverHandler.UpdateChartSettings(userPreferences);
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::UpdateChartSettings - End");
-                return Json(new EntityJson<bool>(isSaved));
+                return Json(new Tuple<bool>(isSaved));
             }
             catch (Exception e)
             {
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
-                return Json(new EntityJson<bool>(false));
+                return Json(new Tuple<bool>(false));
             }
         }
 
@@ -1877,12 +1876,12 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 }
                 var isSaved = serverHandler.UpdateChartSettings(userPreferences);
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::ChartClose - End");
-                return Json(new EntityJson<bool>(isSaved));
+                return Json(new Tuple<bool>(isSaved));
             }
             catch (Exception e)
             {
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
-                return Json(new EntityJson<bool>(false));
+                return Json(new Tuple<bool>(false));
             }
         }
 
@@ -1915,12 +1914,12 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                 }
                 var isSaved = serverHandler.UpdateChartSettings(userPreferences);
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Verbose, "DashboardController::ChartSwitch - End");
-                return Json(new EntityJson<bool>(isSaved));
+                return Json(new Tuple<bool>(isSaved));
             }
             catch (Exception e)
             {
                 logger.WriteLog(System.Diagnostics.Tracing.EventLevel.Error, e.ToString());
-                return Json(new EntityJson<bool>(false));
+                return Json(new Tuple<bool>(false));
             }
         }
 

@@ -1,4 +1,3 @@
-using IXVEVO.Hinch.Server.Web.Utils;
 using System.Collections.Generic;
 
 namespace IXVEVO.Hinch.Server.Web.Models
