@@ -31,7 +31,7 @@ namespace IXVEVO.Hinch.Server.Web
         private static AutoResetEvent autoResetack = new AutoResetEvent(false);
 
         private static bool isGetAllCalled = false;
-        private static object threadObject = new object();
+        private static object receiveLock = new object();
         private static object serverMapLock = new object();
 
         public static Dictionary<string, WebSocket> GetServerMap()
@@ -893,7 +893,7 @@ namespace IXVEVO.Hinch.Server.Web
 
         public List<LoginStatusDto> GetLogin(string username, string password, byte[] salt)
         {
-            List<LoginStatusDto> loginStatusDto = new List<LoginStatusDto>();
+            List<LoginStatusDto> loginStatuses = new List<LoginStatusDto>();
 
             try
             {
@@ -936,7 +936,7 @@ namespace IXVEVO.Hinch.Server.Web
                                 if (autoReset.WaitOne(Convert.ToInt32(ConfigurationManager.AppSettings["AutoRestTimeOut"])) && dataResult.RequestType == packet.DataRequest.RequestType)
                                 {
                                     logger.WriteLog(EventLevel.Warning, "ServerHandler::GetLogin AutoReset set ");
-                                    loginStatusDto.Add(dataResult.LoginStatus);
+                                    loginStatuses.Add(dataResult.LoginStatus);
 
                                     logger.WriteLog(EventLevel.Informational, "ServerHandler::GetLogin - Validation status:" + dataResult.LoginStatus.IsValidCredentials);
                                 }
@@ -961,7 +961,7 @@ namespace IXVEVO.Hinch.Server.Web
                 logger.LogException(ex);
             }
 
-            return loginStatusDto;
+            return loginStatuses;
         }
 
         public void ServerMapUpdate(PacketParserEngine packet, WebSocket webSocket)
@@ -2859,7 +2859,7 @@ namespace IXVEVO.Hinch.Server.Web
                 if (header.CommandType == CommandType.DataResult)
                 {
                     logger.WriteLog(EventLevel.Verbose, "ReceiveHandler::ProcessData Header Command type DataResult ");
-                    lock (threadObject)
+                    lock (receiveLock)
                     {
                         var packet = (PacketParserEngine)Utilities.DeserializeFromStream(data);
                         if (packet.DataResult.RequestType == DataRequestType.MonitorDetails || packet.DataResult.RequestType == DataRequestType.DashBoardStatus || packet.DataResult.RequestType == DataRequestType.FeatureValues || packet.DataResult.RequestType == DataRequestType.LoginData || packet.DataResult.RequestType == DataRequestType.UserPreferences || packet.DataResult.RequestType == DataRequestType.ProfilesDto || packet.DataResult.RequestType == DataRequestType.UsersAdGroup || packet.DataResult.RequestType == DataRequestType.ApplyProfile || packet.DataResult.RequestType == DataRequestType.DeleteProfile || packet.DataResult.RequestType == DataRequestType.AllTags || packet.DataResult.RequestType == DataRequestType.ApplyTag || packet.DataResult.RequestType == DataRequestType.SaveTags || packet.DataResult.RequestType == DataRequestType.DeleteTag || packet.DataResult.RequestType == DataRequestType.RemoveTag || packet.DataResult.RequestType == DataRequestType.GetSchedulers || packet.DataResult.RequestType == DataRequestType.SaveSchedulers || packet.DataResult.RequestType == DataRequestType.SaveOnBoardMonitors || packet.DataResult.RequestType == DataRequestType.OnBoardMonitorDTOs || packet.DataResult.RequestType == DataRequestType.Users || packet.DataResult.RequestType == DataRequestType.FeatureValueByEnum || packet.DataResult.RequestType == DataRequestType.MonitorFileTransferStatus || packet.DataResult.RequestType == DataRequestType.GetTagsForMonitor)
@@ -2903,7 +2903,7 @@ namespace IXVEVO.Hinch.Server.Web
 
                     var packet =
                         (PacketParserEngine)Utilities.DeserializeFromStream(data);
-                    lock (threadObject)
+                    lock (receiveLock)
                     {
                         logger.WriteLog(EventLevel.Verbose, "ReceiveHandler::ProcessData packet DataResult: " + packet.AckResponse.AckType.ToString());
                         ackResponse = packet.AckResponse;
