@@ -1431,8 +1431,13 @@ namespace IXVEVO.Hinch.Server.Web.Controllers
                     lock (DashboardController.updateLock)
                     {
                         var serverModel = (System.Web.HttpRuntime.Cache["serverModel"] as List<MonitorDto>)?.Where(x => !deletedSerialNumbers.Contains(x.SerialNumber)).ToList();
-                        System.Web.HttpRuntime.Cache["serverModel"] = serverModel;
-                        System.Web.HttpRuntime.Cache["webModel"] = CastModel(serverModel);
+                        // No cached list (after a refresh, say) needs no replacing: the next
+                        // request builds it anew.
+                        if (serverModel != null)
+                        {
+                            System.Web.HttpRuntime.Cache["serverModel"] = serverModel;
+                            System.Web.HttpRuntime.Cache["webModel"] = CastModel(serverModel);
+                        }
                         System.Web.HttpRuntime.Cache.Remove("OnboardModel");
                     }
                 }
